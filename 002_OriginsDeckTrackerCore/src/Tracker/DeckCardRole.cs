@@ -1,0 +1,19 @@
+using OriginsDeckTracker.Core.Dataset;
+using OriginsDeckTracker.Core.Tracker;
+
+namespace OriginsDeckTracker.Core.Tracker
+{
+	/// <summary>
+	/// A deck card's role in the match.
+	/// </summary>
+	public enum DeckCardRole
+	{
+		/// <summary>An ordinary deck card.</summary>
+		Main,
+		/// <summary>
+		/// Main is the zero value, so an unset role reads as an ordinary card.
+		/// </summary>
+		Commander,
+		Tower,
+	}
+}
