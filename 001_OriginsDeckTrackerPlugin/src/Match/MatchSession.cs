@@ -910,7 +910,7 @@ internal sealed class MatchSession
             var stateFile = MatchStateFile.TryRead(Path.Combine(sessionDirectory, "state.json"));
             var payload = MatchUpload.Build(result, _toolVersion, stateFile?.Result);
             AtomicTextFile.Write(Path.Combine(sessionDirectory, "upload.json"),
-                JsonText.Serialize(payload, indent: true));
+                JsonText.Serialize(payload, indented: true));
             _log.LogInfo($"[upload] wrote upload.json for match {result.State.Meta!.MatchId}");
         }
         catch (Exception ex)

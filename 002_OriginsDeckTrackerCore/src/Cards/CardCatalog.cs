@@ -244,9 +244,9 @@ public static class CardCatalogReader
                 Flavor = Str(map, "FlavorText"),
                 Collectible = map.TryGetValue("IsCollectible", out var collectible) && collectible is true,
                 Arguments = Object(map, "DescriptionArguments"),
-                Summons = summons.Summons,
-                SummonsToHand = summons.ToHand,
-                SummonsToDeck = summons.ToDeck
+                Summons = summons.All,
+                SummonsToHand = summons.Hand,
+                SummonsToDeck = summons.Deck
             };
         }
 

@@ -166,7 +166,7 @@ public static class DatasetWriter
     }
 
     private static void WriteFile(string path, object document)
-        => AtomicTextFile.Write(path, JsonText.Serialize(document, pretty: true) + "\n");
+        => AtomicTextFile.Write(path, JsonText.Serialize(document, indented: true) + "\n");
 
     private static List<object> Sections(bool cards, bool matches, bool ranks, bool modes,
         bool locations, bool tooltip)

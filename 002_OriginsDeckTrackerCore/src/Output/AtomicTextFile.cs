@@ -13,4 +13,40 @@ public static class AtomicTextFile
     /// UTF-8 without a byte order mark.
     /// </summary>
     static readonly System.Text.UTF8Encoding Utf8 = new(false);
+
+    /// <summary>
+    /// Writes <paramref name="text"/> to a temp file beside <paramref name="path"/>, then moves it
+    /// over the target, creating the folder first. A replace that fails (the target held open by a
+    /// reader) is retried; the last failure is thrown.
+    /// </summary>
+    public static void Write(string path, string text)
+    {
+        var folder = Path.GetDirectoryName(Path.GetFullPath(path))!;
+        Directory.CreateDirectory(folder);
+        var temp = Path.Combine(folder, Path.GetFileName(path) + "." + Guid.NewGuid().ToString("N") + ".tmp");
+        File.WriteAllText(temp, text, Utf8);
+        try
+        {
+            for (var attempt = 1; ; attempt++)
+            {
+                try
+                {
+                    File.Move(temp, path, overwrite: true);
+                    return;
+                }
+                catch (IOException) when (attempt < ReplaceAttempts)
+                {
+                    Thread.Sleep(ReplaceRetryDelayMs);
+                }
+                catch (UnauthorizedAccessException) when (attempt < ReplaceAttempts)
+                {
+                    Thread.Sleep(ReplaceRetryDelayMs);
+                }
+            }
+        }
+        finally
+        {
+            if (File.Exists(temp)) File.Delete(temp);
+        }
+    }
 }

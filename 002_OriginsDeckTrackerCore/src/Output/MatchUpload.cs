@@ -120,7 +120,7 @@ public static class MatchUpload
             foreach (var entry in timeline)
             {
                 if (entry.AtMilliseconds >= start && entry.AtMilliseconds < end &&
-                    (entry.Kind == TrackerEventKind.CardPlayed ||
+                    (entry.Kind == TrackerEventKind.CardSummoned ||
                      entry.Kind == TrackerEventKind.CardDrawn) &&
                     entry.PlayerIndex is { } player)
                 {
@@ -300,7 +300,7 @@ public static class MatchUpload
         {
             if (entry.CardId is { } cardId && entry.PlayerIndex is { } player &&
                 (entry.Kind == TrackerEventKind.CardCreated ||
-                 entry.Kind == TrackerEventKind.CardPlayed))
+                 entry.Kind == TrackerEventKind.CardSummoned))
             {
                 // Create and play events overwrite zone-based ownership, because they name the
                 // acting player directly.
@@ -389,7 +389,7 @@ public static class MatchUpload
         {
             // Draws are listed together with plays and share one sequence counter; entries with a
             // blank key or no player are skipped and consume no sequence number.
-            if ((entry.Kind != TrackerEventKind.CardPlayed &&
+            if ((entry.Kind != TrackerEventKind.CardSummoned &&
                  entry.Kind != TrackerEventKind.CardDrawn) ||
                 string.IsNullOrWhiteSpace(entry.Key) || entry.PlayerIndex is not { } player)
             {

@@ -34,5 +34,7 @@ namespace OriginsDeckTracker.Core.Tracker
 		CardsSwapped,
 		DeckShuffled,
 		DamageDealt,
+		/// <summary>A card thrown back in the mulligan.</summary>
+		CardMulliganed,
 	}
 }
