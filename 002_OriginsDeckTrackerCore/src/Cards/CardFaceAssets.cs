@@ -26,18 +26,17 @@ public sealed class CardFaceAssets : IDisposable
     public FontFamily Font { get; set; }
 
     /// <summary>
-    /// Every image property must be set first, otherwise the null-forgiving defaults throw
-    /// NullReferenceException here.
+    /// Image properties never set (a run stopped by a missing asset) are skipped.
     /// </summary>
     public void Dispose()
     {
-        FrameMinion.Dispose();
-        FrameSpell.Dispose();
-        ArtWindowMinion.Dispose();
-        ArtWindowSpell.Dispose();
-        ManaPlate.Dispose();
-        ManaPlateLegendary.Dispose();
-        PowerGlyph.Dispose();
-        HealthGlyph.Dispose();
+        FrameMinion?.Dispose();
+        FrameSpell?.Dispose();
+        ArtWindowMinion?.Dispose();
+        ArtWindowSpell?.Dispose();
+        ManaPlate?.Dispose();
+        ManaPlateLegendary?.Dispose();
+        PowerGlyph?.Dispose();
+        HealthGlyph?.Dispose();
     }
 }
