@@ -63,7 +63,7 @@ public static class EventTranslator
     /// <summary>
     /// The tracker event for one raw event. A type with no row is <see cref="TrackerEventKind.Unknown"/>
     /// with its type kept. The identity the plug-in attached to the record is used when the payload
-    /// names none.
+    /// names none; its token flag always, as no payload carries one.
     /// </summary>
     public static TrackerEvent Translate(RawGameEvent raw)
     {
@@ -86,7 +86,7 @@ public static class EventTranslator
             Container = Text(Field(data, row.ContainerField)),
             Key = named ? key : raw.CardKey,
             Name = named ? name : raw.CardName,
-            Token = !named && raw.Token,
+            Token = raw.Token,
             CreatorName = Field(data, row.CreatorField) is IReadOnlyDictionary<string, object?> creator
                 ? JsonValue.String(creator, "name")
                 : Text(Field(data, row.CreatorField)),
