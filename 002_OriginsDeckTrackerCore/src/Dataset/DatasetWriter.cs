@@ -35,7 +35,6 @@ public static class DatasetWriter
         string? cacheSource = null;
         string? gameVersion = null;
         int baseCount = 0;
-        int variantsParsed = 0;
         // Named with a trailing underscore only so it does not clash with the cards parameter; it
         // holds the total card count for the manifest.
         int cards_ = 0;
@@ -56,7 +55,6 @@ public static class DatasetWriter
             cacheSource = cards.Cache?.Source == CardCacheSource.Override ? "override" : "localLow";
             gameVersion = CardCacheVersion.Label(cacheName, baseVersion, variantVersion);
             baseCount = cards.BaseCards.Count;
-            variantsParsed = cards.VariantsParsed;
             cards_ = cards.Cards.Count;
             sets = CardDataset.SetCount(cards);
             parseErrors = cards.ParseErrors;
@@ -129,7 +127,7 @@ public static class DatasetWriter
 
         JsonObject counts = new();
         if (cards is not null)
-            counts.Add("bases", baseCount).Add("variants", variantsParsed).Add("cards", cards_)
+            counts.Add("bases", baseCount).Add("variants", cards_).Add("cards", cards_)
                 .Add("sets", sets).Add("parseErrors", parseErrors).Add("orphans", orphans);
         if (matches is not null)
             counts.Add("matches", matchCount).Add("completeMatches", complete)
