@@ -134,6 +134,19 @@ internal static class UnityNative
     }
 
     /// <summary>
+    /// The engine's <c>AssetBundle.LoadFromFile</c>, a static method, so it is invoked with no
+    /// instance.
+    /// </summary>
+    public static AssetBundle? LoadBundle(string path)
+    {
+        var result = Call(
+            TextMethod(Il2CppClassPointerStore<AssetBundle>.NativeClassPtr, "LoadFromFile", 1),
+            IntPtr.Zero,
+            new[] { IL2CPP.ManagedStringToIl2Cpp(path) });
+        return result == IntPtr.Zero ? null : new AssetBundle(result);
+    }
+
+    /// <summary>
     /// Results are cached per class pointer, name and parameter count, so the native method table
     /// is walked at most once per successful key; misses are not cached and rescan every call.
     /// </summary>

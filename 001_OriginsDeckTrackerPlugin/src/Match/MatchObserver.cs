@@ -265,7 +265,7 @@ internal static class MatchObserver
             // session existing.
             FinishPendingLoad();
             // The queued card art is exported from the render tick.
-            PendingMatchCapture seen = PendingMatchCapture.Capture(parameters, null, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), tracking.HideOpponent);
+            PendingCapture seen = PendingMatchCapture.Capture(parameters, null, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), tracking.HideOpponent);
             CardArtExporter.QueueKeys(_log!, _sessionsRoot, seen.DeckKeys);
         }
         catch (Exception exc)

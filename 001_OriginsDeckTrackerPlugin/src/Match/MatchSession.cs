@@ -200,28 +200,28 @@ internal sealed class MatchSession
     private static bool IsPublicCardEvent(OriginsDeckTracker.Core.Tracker.TrackerEvent translated)
         => translated.Kind switch
         {
-            OriginsDeckTracker.Core.Tracker.TrackerEventKind.Draw => true,
-            OriginsDeckTracker.Core.Tracker.TrackerEventKind.Mulligan => true,
-            OriginsDeckTracker.Core.Tracker.TrackerEventKind.Discard => true,
-            OriginsDeckTracker.Core.Tracker.TrackerEventKind.Reveal => true,
-            OriginsDeckTracker.Core.Tracker.TrackerEventKind.Reshuffle => true,
-            OriginsDeckTracker.Core.Tracker.TrackerEventKind.Move =>
+            OriginsDeckTracker.Core.Tracker.TrackerEventKind.CardDrawn => true,
+            OriginsDeckTracker.Core.Tracker.TrackerEventKind.CardMulliganed => true,
+            OriginsDeckTracker.Core.Tracker.TrackerEventKind.CardDiscarded => true,
+            OriginsDeckTracker.Core.Tracker.TrackerEventKind.CardRevealed => true,
+            OriginsDeckTracker.Core.Tracker.TrackerEventKind.DeckShuffled => true,
+            OriginsDeckTracker.Core.Tracker.TrackerEventKind.CardMoved =>
                 translated.Container != "Hand" && translated.Container != "Deck"
                 && (translated.Container is not null || translated.Type == "PlayerMoveCardActionEvent"),
-            OriginsDeckTracker.Core.Tracker.TrackerEventKind.Play =>
+            OriginsDeckTracker.Core.Tracker.TrackerEventKind.CardSummoned =>
                 translated.Container != "Hand" && translated.Container != "Deck" && translated.Container is not null,
             _ => false
         };
 
     private void RememberCreatedIdentity(OriginsDeckTracker.Core.Tracker.TrackerEvent translated)
     {
-        if (translated.Kind == OriginsDeckTracker.Core.Tracker.TrackerEventKind.Create && !string.IsNullOrEmpty(translated.Key))
+        if (translated.Kind == OriginsDeckTracker.Core.Tracker.TrackerEventKind.CardCreated && !string.IsNullOrEmpty(translated.Key))
         {
             _createdCardIdentity[translated.Id] = new CardIdentity(translated.Key, translated.Name ?? string.Empty, translated.Token);
         }
         // A play that resolves a created card maps the new card id to the identity seen on its
         // create event, keyed by that event's id.
-        if (translated.Kind == OriginsDeckTracker.Core.Tracker.TrackerEventKind.Play && translated.CardId is int resultCardId
+        if (translated.Kind == OriginsDeckTracker.Core.Tracker.TrackerEventKind.CardSummoned && translated.CardId is int resultCardId
             && translated.CreateEventId is int createEventId && _createdCardIdentity.TryGetValue(createEventId, out var identity))
         {
             _cardIdentity[resultCardId] = identity;

@@ -40,7 +40,7 @@ public static class JsonRead
                 foreach (var item in element.EnumerateArray()) list.Add(ToValue(item));
                 return list;
             case JsonValueKind.String: return element.GetString();
-            case JsonValueKind.Number: return element.TryGetInt64(out var integer) ? integer : element.GetDouble();
+            case JsonValueKind.Number: return element.TryGetInt64(out var integer) ? (object)integer : element.GetDouble();
             case JsonValueKind.True: return true;
             case JsonValueKind.False: return false;
             default: return null;
