@@ -127,7 +127,10 @@ namespace KoinGames.Maple.Battle.Player
         public IReadOnlyBattlePlayerGraveyard(IntPtr pointer) : base(pointer) { }
     }
 
-    /// <summary>A player in a battle: the deck dealt from their profile's deck, in its order.</summary>
+    /// <summary>
+    /// A player in a battle: the deck zone dealt from their profile's deck, in its order; the starting deck lists
+    /// the commander first, then those cards.
+    /// </summary>
     public sealed class IReadOnlyBattlePlayer : Il2CppSystem.Object
     {
         public IReadOnlyBattlePlayer(IntPtr pointer) : base(pointer) { }
@@ -136,13 +139,18 @@ namespace KoinGames.Maple.Battle.Player
         {
             PlayerIndex = playerIndex;
             Profile = profile;
-            StartingDeck = profile.Deck;
+            StartingDeck = new UserDeck(profile.Deck.DisplayName, profile.Deck.StrippedCommanderKey);
+            StartingDeck.Cards.Add(new UserCardData(new CardData(profile.Deck.StrippedCommanderKey, string.Empty)));
             Hand = new IReadOnlyBattlePlayerHand();
             Deck = new IReadOnlyBattlePlayerDeck();
             Graveyard = new IReadOnlyBattlePlayerGraveyard();
             Board = new CardZone();
             var cards = profile.Deck.Cards;
-            for (var index = 0; index < cards.Count; index++) Deck.Cards.Add(new BattleCard(firstCardId + index, cards[index]));
+            for (var index = 0; index < cards.Count; index++)
+            {
+                StartingDeck.Cards.Add(cards[index]);
+                Deck.Cards.Add(new BattleCard(firstCardId + index, cards[index]));
+            }
         }
 
         public int PlayerIndex { get => Get<int>(); private set => Set(value); }
