@@ -1,6 +1,7 @@
 // The plug-in's host: does the loader's part (creates the plug-in, which gets its log, and calls Load) and the
 // game's part for one online match, on the stand-ins in stubs/Host.
 // Usage: HostExample [sessionsRoot] [appDataFolder]; both default to new folders in temp.
+using System.IO.Compression;
 using KoinGames.Game.Battle;
 using KoinGames.Game.Battle.Rules;
 using KoinGames.Game.Battle.Rules.Standard;
@@ -27,6 +28,19 @@ Environment.SetEnvironmentVariable(SyncMarker.EnvVariable, Path.Combine(appData,
 // The companion app: its sync test passed.
 File.WriteAllText(Path.Combine(appData, SyncMarker.FileName), SyncMarker.Serialize(DateTimeOffset.UtcNow));
 
+// The game's install folder (game/ in temp): its card art bundles. One is loaded; the pack holding C102_Owl waits on
+// disk, named for it in the card art index (cardart/ beside the sessions folder).
+BepInEx.Paths.GameRootPath = Path.Combine(temp, "game");
+var packs = Path.Combine(temp, "game", "OriginsTCG_Data", "StreamingAssets", "Addressables", "StandaloneWindows64");
+var art = Path.Combine(Path.GetDirectoryName(sessions)!, CardArtFolder.FolderName);
+Directory.CreateDirectory(packs);
+Directory.CreateDirectory(art);
+Bundle(Path.Combine(packs, "cardskinparts_pack0.bundle"),
+    ("C001_MC_Ember_V00000", [[255, 120, 0, 255], [255, 255, 255, 96]]), ("C101_Fox", [[200, 90, 20, 255]]));
+Bundle(Path.Combine(packs, "cardskinparts_pack1.bundle"), ("C102_Owl", [[90, 70, 50, 255]]));
+File.WriteAllText(Path.Combine(art, "index.txt"), "C102_Owl\tcardskinparts_pack1.bundle\n");
+UnityEngine.AssetBundle.LoadFromFile(Path.Combine(packs, "cardskinparts_pack0.bundle"));
+
 // The loader.
 new OriginsDeckTracker.Plugin.Plugin().Load();
 
@@ -40,7 +54,7 @@ shell._navigator.IsCovered = false;
 
 // Matchmaking found an online ranked match; the battle loads and the home shell goes.
 var parameters = new BattleParameters { MatchType = KoinGames.Game.Battle.Systems.MatchType.Ranked, LocalPlayerIndex = 0 };
-parameters.Users.Add(Profile("beam-1", "Ada", "Gold 2", "Embers", "C001_MC_Ember", "C101_Fox", "C102_Owl", "C103_Elk", "C104_Ram", "C105_Yak"));
+parameters.Users.Add(Profile("beam-1", "Ada", "Gold 2", "Embers", "C001_MC_Ember_V00001", "C101_Fox", "C102_Owl", "C103_Elk", "C104_Ram", "C105_Yak"));
 parameters.Users.Add(Profile("beam-2", "Bo", "Gold 1", "Tides", "C002_MC_Tide", "C201_Eel", "C202_Gar", "C203_Cod", "C204_Ray", "C205_Koi"));
 var loader = new ClientBattleLoader { _isOnlineLoad = true };
 loader.WaitForLoadBattleAssets(parameters);
@@ -79,6 +93,13 @@ foreach (var e in new GameEvent[] { draw, play, new TurnEndedEvent(12) { PlayerI
 rules.AddGameEvents(batch);
 rules.OnRenderState(rules.State);
 
+// The turn goes on for some seconds of frames: the render ticks export the queued card art, a key at most every 3 s.
+for (var frame = 0; frame < 200 && !File.Exists(CardArtFolder.PathFor(art, "C102_Owl")); frame++)
+{
+    Thread.Sleep(50);
+    rules.OnRenderState(rules.State);
+}
+
 // The opponent concedes; the results arrive, then the player leaves.
 var results = new MatchResults();
 results.Players.Add(new MatchPlayerResult(didWin: true));
@@ -89,6 +110,9 @@ rules.ExitBattle(userWantsToPlayAgain: false);
 Console.WriteLine($"[host] sessions folder {sessions}:");
 foreach (var file in Directory.GetFiles(sessions, "*", SearchOption.AllDirectories).Order())
     Console.WriteLine("  " + Path.GetRelativePath(sessions, file));
+Console.WriteLine($"[host] card art folder {art}:");
+foreach (var file in Directory.GetFiles(art).Order())
+    Console.WriteLine("  " + Path.GetFileName(file));
 
 static BattleUserProfile Profile(string id, string name, string rank, string deckName, string commander, params string[] keys)
 {
@@ -106,4 +130,21 @@ static T Card<T>(int id, IReadOnlyBattlePlayer player, CardZone from, CardZone t
     var e = (T)Activator.CreateInstance(typeof(T), id)!;
     (e.Card, e.PlayerIndex, e.ToContainer) = (card, player.PlayerIndex, container);
     return e;
+}
+
+// A card art bundle of the stand-in engine (a zip archive): per key its skin part prefab, whose one material holds
+// the key's texture array, and the array's layers as 128x64 PNGs, each of one colour here.
+static void Bundle(string path, params (string Key, byte[][] Layers)[] arts)
+{
+    using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
+    foreach (var (key, layers) in arts)
+    {
+        var prefab = $"Packages/com.koingames.bl-cloudassets/KoinGames/Media/CardSkinParts/{key}_SkinParts/{key}/{key}_SkinPart.prefab";
+        using (var writer = new StreamWriter(zip.CreateEntry(prefab).Open())) writer.Write($"{key}_Mat\t_DiffuseArray\t{key}_Art\n");
+        for (var i = 0; i < layers.Length; i++)
+        {
+            using var stream = zip.CreateEntry($"{key}_Art/{i}.png").Open();
+            stream.Write(PngImage.EncodeRgba(128, 64, Enumerable.Repeat(layers[i], 128 * 64).SelectMany(color => color).ToArray()));
+        }
+    }
 }

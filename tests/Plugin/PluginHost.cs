@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Text.Json.Nodes;
 using KoinGames.Game.Battle;
 using KoinGames.Game.Battle.Rules;
@@ -44,10 +45,21 @@ internal sealed class PluginHost : IDisposable
     public string AppData => Path.Combine(_root, "appdata");
     public string SyncPath => Path.Combine(AppData, SyncMarker.FileName);
 
-    /// <summary>A new process: no hooks from an earlier load, then the loader creates and loads the plug-in.</summary>
+    /// <summary>
+    /// A new process: no hooks from an earlier load and a card-art exporter as it starts (nothing queued or settled,
+    /// no folders, index or bundle list kept), then the loader creates and loads the plug-in.
+    /// </summary>
     public void Load()
     {
         new HarmonyLib.Harmony(OriginsDeckTracker.Plugin.Plugin.Guid).UnpatchAll(OriginsDeckTracker.Plugin.Plugin.Guid);
+        var exporter = typeof(OriginsDeckTracker.Plugin.Plugin).Assembly.GetType("OriginsDeckTracker.Plugin.Match.CardArtExporter")!;
+        foreach (var field in exporter.GetFields(BindingFlags.Static | BindingFlags.NonPublic).Where(field => !field.IsLiteral))
+        {
+            if (field.IsInitOnly) field.FieldType.GetMethod("Clear", Type.EmptyTypes)!.Invoke(field.GetValue(null), null);
+            else field.SetValue(null, field.FieldType == typeof(string) ? string.Empty : field.Name == "_loadedCount" ? -1
+                : field.FieldType.IsValueType ? Activator.CreateInstance(field.FieldType) : null);
+        }
+
         new OriginsDeckTracker.Plugin.Plugin().Load();
     }
 
@@ -120,7 +132,7 @@ internal sealed class PluginHost : IDisposable
         Directory.Delete(_root, recursive: true);
     }
 
-    private static BattleUserProfile Profile(string name, string deckName, string commander, params string[] keys)
+    internal static BattleUserProfile Profile(string name, string deckName, string commander, params string[] keys)
     {
         var deck = new UserDeck(deckName, commander);
         foreach (var key in keys)
