@@ -143,7 +143,7 @@ public sealed class ArtTests : IDisposable
         => PngImage.EncodeRgba(width, height, pixels.SelectMany(pixel => pixel).ToArray());
 
     /// <summary>A glb whose one material, named <paramref name="material"/>, samples <paramref name="image"/>.</summary>
-    private static byte[] Glb(string material, byte[] image)
+    internal static byte[] Glb(string material, byte[] image)
     {
         string json = "{\"asset\":{\"version\":\"2.0\"},\"materials\":[{\"name\":\"Other\"},{\"name\":\"" + material
             + "\",\"pbrMetallicRoughness\":{\"baseColorTexture\":{\"index\":0}}}],\"textures\":[{\"source\":0}],"

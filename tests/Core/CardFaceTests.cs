@@ -1,4 +1,3 @@
-using System.Text;
 using OriginsDeckTracker.Core.Cards;
 using OriginsDeckTracker.Core.Output;
 using SixLabors.ImageSharp;
@@ -115,8 +114,8 @@ public sealed class CardFaceTests : IDisposable
             // Two layers: an opaque blue under a clear one.
             Save(export, $"cards/{key}_ArrayPreset.png", Png(8, 16, (_, y) => y < 8 ? new Rgba32(0, 40, 120) : default));
         var nameplate = Png(40, 10, (_, _) => new Rgba32(255, 255, 0));
-        Save(export, "cards/C10001_NA_V00000_SkinPart.glb", Glb(nameplate));
-        Save(export, "cards/C10002_NA_V00000_SkinPart.glb", Glb(nameplate));
+        Save(export, "cards/C10001_NA_V00000_SkinPart.glb", ArtTests.Glb("Skin_Nameplate", nameplate));
+        Save(export, "cards/C10002_NA_V00000_SkinPart.glb", ArtTests.Glb("Skin_Nameplate", nameplate));
         return export;
     }
 
@@ -140,25 +139,6 @@ public sealed class CardFaceTests : IDisposable
     }
 
     /// <summary>A glb whose material "Skin_Nameplate" samples the given image from the binary chunk.</summary>
-    private static byte[] Glb(byte[] image)
-    {
-        var json = Encoding.UTF8.GetBytes("{\"materials\":[{\"name\":\"Skin_Nameplate\",\"pbrMetallicRoughness\":{\"baseColorTexture\":{\"index\":0}}}]," +
-            "\"textures\":[{\"source\":0}],\"images\":[{\"bufferView\":0,\"mimeType\":\"image/png\"}]," +
-            $"\"bufferViews\":[{{\"buffer\":0,\"byteLength\":{image.Length}}}],\"buffers\":[{{\"byteLength\":{image.Length}}}]}}");
-        using var glb = new MemoryStream();
-        using var writer = new BinaryWriter(glb);
-        writer.Write(Encoding.ASCII.GetBytes("glTF"));
-        writer.Write(2);
-        writer.Write(12 + 8 + json.Length + 8 + image.Length);
-        writer.Write(json.Length);
-        writer.Write(0x4E4F534A);
-        writer.Write(json);
-        writer.Write(image.Length);
-        writer.Write(0x004E4942);
-        writer.Write(image);
-        return glb.ToArray();
-    }
-
     private static void Save(string export, string relative, byte[] bytes)
     {
         var path = Path.Combine(export, relative);
