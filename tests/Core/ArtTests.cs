@@ -22,11 +22,14 @@ public sealed class ArtTests : IDisposable
         byte[] preset = Png(2, 4, blue, blue, blue, blue, halfRed, clear, clear, clear);
         Write("cards/a/C00001_AB_V00000_ArrayPreset.png", preset);
         Write("cards/b/C00001_AB_V00002_ArrayPreset.png", preset);
+        Write("cards/C00002_AB_V00000_ArrayPreset.png", Corrupt(preset));
+        Write("cards/C00003_AB_V00000_ArrayPreset.png", preset);
 
         ArtExportResult result = CardArtMiner.Export(Export, Art);
 
-        Assert.Equal((2, 1, 0, 1), (result.Keys, result.Written, result.Present, result.SkippedVariants));
-        Assert.Empty(result.Failures);
+        Assert.Equal((4, 2, 0, 1), (result.Keys, result.Written, result.Present, result.SkippedVariants));
+        Assert.StartsWith("C00002_AB_V00000", Assert.Single(result.Failures));
+        Assert.True(File.Exists(Path.Combine(Art, "C00003_AB_V00000.png")));
         byte[] pixels = PngImage.Decode(File.ReadAllBytes(Path.Combine(Art, "C00001_AB_V00000.png")), out int width, out int height);
         Assert.Equal((512, 512), (width, height));
         // Straight-alpha "over": half red on opaque blue, then the linear channels encoded as sRGB.
@@ -34,7 +37,7 @@ public sealed class ArtTests : IDisposable
         Assert.Equal(blue, pixels[^4..]);
         Assert.False(File.Exists(Path.Combine(Art, "C00001_AB_V00002.png")));
 
-        Assert.Equal(1, CardArtMiner.Export(Export, Art).Present);
+        Assert.Equal(2, CardArtMiner.Export(Export, Art).Present);
     }
 
     [Fact]
@@ -141,6 +144,14 @@ public sealed class ArtTests : IDisposable
 
     private static byte[] Png(int width, int height, params byte[][] pixels)
         => PngImage.EncodeRgba(width, height, pixels.SelectMany(pixel => pixel).ToArray());
+
+    /// <summary>The PNG with its deflate data made invalid (reserved block type); its header and CRCs still read.</summary>
+    internal static byte[] Corrupt(byte[] png)
+    {
+        byte[] corrupt = (byte[])png.Clone();
+        corrupt[Encoding.ASCII.GetString(png).IndexOf("IDAT", StringComparison.Ordinal) + 6] = 0xFF;
+        return corrupt;
+    }
 
     /// <summary>A glb whose one material, named <paramref name="material"/>, samples <paramref name="image"/>.</summary>
     internal static byte[] Glb(string material, byte[] image)

@@ -21,6 +21,7 @@ public sealed class CardFaceTests : IDisposable
         ["C10001_NA_V00000"] = new("C10001_NA_V00000", "3", "4", "5", Minion: true, Legendary: false),
         ["C10002_NA_V00000"] = new("C10002_NA_V00000", "7", "", "", Minion: false, Legendary: true),
         ["C10003_NA_V00000"] = new("C10003_NA_V00000", "1", "1", "1", Minion: true, Legendary: false),
+        ["C10004_NA_V00000"] = new("C10004_NA_V00000", "2", "2", "2", Minion: true, Legendary: false),
     };
 
     [Theory]
@@ -33,8 +34,9 @@ public sealed class CardFaceTests : IDisposable
 
         var result = CardFaceMiner.ExportFaces(export, faces, new FaceExportOptions(format, 0, 192, Font), Cards);
 
-        Assert.Equal((3, 2, 0), (result.Keys, result.Written, result.Present));
-        Assert.Equal(["C10003_NA_V00000: no skin part, so no nameplate"], result.Failures);
+        Assert.Equal((4, 2, 0), (result.Keys, result.Written, result.Present));
+        Assert.Equal("C10003_NA_V00000: no skin part, so no nameplate", result.Failures[0]);
+        Assert.StartsWith("C10004_NA_V00000: ArgumentException", result.Failures[1]);
 
         using var minion = Image.Load<Rgba32>(Path.Combine(faces, "C10001_NA_V00000" + extension));
         using var spell = Image.Load<Rgba32>(Path.Combine(faces, "C10002_NA_V00000" + extension));
@@ -116,6 +118,9 @@ public sealed class CardFaceTests : IDisposable
         var nameplate = Png(40, 10, (_, _) => new Rgba32(255, 255, 0));
         Save(export, "cards/C10001_NA_V00000_SkinPart.glb", ArtTests.Glb("Skin_Nameplate", nameplate));
         Save(export, "cards/C10002_NA_V00000_SkinPart.glb", ArtTests.Glb("Skin_Nameplate", nameplate));
+        Save(export, "cards/C10004_NA_V00000_SkinPart.glb", ArtTests.Glb("Skin_Nameplate", nameplate));
+        // A preset whose pixel data is corrupt fails that card only.
+        Save(export, "cards/C10004_NA_V00000_ArrayPreset.png", ArtTests.Corrupt(File.ReadAllBytes(Path.Combine(export, "cards/C10003_NA_V00000_ArrayPreset.png"))));
         return export;
     }
 

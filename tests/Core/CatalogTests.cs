@@ -37,6 +37,8 @@ public sealed class CatalogTests : IDisposable
         Write(level, "CardVariantData/A1_1.json", new JsonObject()
             .Add("BaseKey", "A1").Add("VariantSuffix", "1").Add("Name", "Inherit").Add("Type", "").Add("Artist", "Ada")
             .Add("VariantCardSet", "Core"));
+        Write(level, "CardBaseData/B2.json", new JsonObject().Add("Key", "B2").Add("Name", ""));
+        Write(level, "CardVariantData/B2_1.json", new JsonObject().Add("BaseKey", "B2").Add("VariantSuffix", "1"));
         Write(level, "CardVariantData/Z9_1.json", new JsonObject().Add("BaseKey", "Z9").Add("VariantSuffix", "1"));
         File.WriteAllText(Path.Combine(level, "CardVariantData", "broken.json"), "{ not json");
 
@@ -45,8 +47,10 @@ public sealed class CatalogTests : IDisposable
         Assert.True(catalog.Ok, catalog.Error);
         Assert.Equal(CardCacheSource.Override, catalog.Cache!.Source);
         Assert.Equal((826L, 15L), (catalog.BaseVersion!.Value, catalog.VariantVersion!.Value));
-        Assert.Equal((1, 2, 1, 1), (catalog.BasesParsed, catalog.VariantsParsed, catalog.ParseErrors, catalog.Orphans));
-        var card = Assert.Single(catalog.Cards);
+        Assert.Equal((2, 3, 1, 1), (catalog.BasesParsed, catalog.VariantsParsed, catalog.ParseErrors, catalog.Orphans));
+        Assert.Equal(["A1_1", "B2_1"], catalog.Cards.Select(c => c.Key));
+        Assert.Equal("B2", catalog.Cards[1].Name);
+        var card = catalog.Cards[0];
         Assert.Equal(("A1_1", "Ember Whelp", "Minion", "Rare"), (card.Key, card.Name, card.Type, card.Rarity));
         Assert.Equal((3L, 2L, 4L), (card.Mana!.Value, card.Power!.Value, card.Health!.Value));
         Assert.Equal(("Deal 2 damage", "Core", "Ada"), (card.Ability, card.Set, card.Artist));
@@ -54,7 +58,7 @@ public sealed class CatalogTests : IDisposable
         Assert.Equal(new[] { "T9" }, card.Summons);
         Assert.Equal(new[] { "T9" }, card.SummonsToHand);
         Assert.Empty(card.SummonsToDeck);
-        Assert.Contains(catalog.Warnings, warning => warning.Contains("CardSet is empty on 1 of 1 bases"));
+        Assert.Contains(catalog.Warnings, warning => warning.Contains("CardSet is empty on 2 of 2 bases"));
     }
 
     [Fact]

@@ -136,6 +136,7 @@ public sealed class PluginTests
         var state = host.Json("state.json", inSession: true);
         Assert.Equal((true, "EndMatch", 5), ((bool)state["ended"]!, (string?)state["endReason"], (int)state["events"]!));
         Assert.Equal(["C001_MC_Ember", "C101_Fox", "C102_Owl", "C103_Elk", "C104_Ram", "C105_Yak"], Keys(state["players"]![0]!["decklist"]));
+        Assert.Empty(state["players"]![0]!["created"]!.AsArray());
         var upload = host.Json("upload.json", inSession: true);
         Assert.Equal(("m:42", "win"), ((string?)upload["match"]!["gameMatchId"], (string?)upload["match"]!["result"]));
         Assert.Equal(["0 C102_Owl 103", "0 C101_Fox 100", "0 C101_Fox 100", "1 C201_Eel 200"],
@@ -220,7 +221,9 @@ public sealed class PluginTests
         Assert.Equal((1, true, ""), ((int)state["events"]!, (bool)opponent["hidden"]!, (string?)opponent["deckName"]));
         Assert.All(opponent["hand"]!.AsArray(), card => Assert.Equal("", (string?)card!["key"]));
         Assert.Equal(["C002_MC_Tide", "C201_Eel"], Keys(opponent["decklist"]));
-        Assert.True((bool)opponent["decklist"]![1]!["deduced"]!);
+        var deduced = opponent["decklist"]![1]!;
+        Assert.Equal((true, 2, 1), ((bool)deduced["deduced"]!, (int)deduced["copies"]!, (int)deduced["remaining"]!));
+        Assert.Empty(opponent["created"]!.AsArray());
     }
 
     private static string[] Keys(JsonNode? decklist) => decklist!.AsArray().Select(entry => (string)entry!["key"]!).ToArray();

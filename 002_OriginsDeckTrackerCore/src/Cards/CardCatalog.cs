@@ -276,7 +276,7 @@ public static class CardCatalogReader
                 Key = baseKey + "_" + suffix,
                 BaseKey = baseKey,
                 Suffix = suffix,
-                Name = Inherit(@base.Name, Str(map, "Name")) ?? baseKey,
+                Name = NonEmpty(Inherit(@base.Name, Str(map, "Name"))) ?? baseKey,
                 Status = Inherit(@base.Status, Str(map, "Status")),
                 Type = Inherit(@base.Type, Str(map, "Type")) ?? "Unknown",
                 Rarity = Inherit(@base.Rarity, Str(map, "Rarity")) ?? "None",

@@ -297,7 +297,17 @@ public static class PngImage
         // is full.
         while (read < raw.Length)
         {
-            var chunk = deflate.Read(raw, read, raw.Length - read);
+            int chunk;
+            try
+            {
+                chunk = deflate.Read(raw, read, raw.Length - read);
+            }
+            catch (InvalidDataException e)
+            {
+                // Corrupt deflate data is reported like any other undecodable PNG.
+                throw new ArgumentException("IDAT holds corrupt deflate data.", e);
+            }
+
             if (chunk <= 0)
             {
                 throw new ArgumentException("IDAT holds fewer bytes than the image needs.");

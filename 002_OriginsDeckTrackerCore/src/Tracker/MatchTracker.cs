@@ -326,8 +326,16 @@ public sealed class MatchTracker
             return;
         }
 
-        // A summon with no matching creation record still gets one, so the card shows up among the
-        // owner's created cards.
+        // A deck card played from hand is not a created card: only its zones and owner are kept.
+        if (created is null && trackerEvent.CreateEventId is null)
+        {
+            Player(ownerIndex).AddLeftCapturedZones(cardId, trackerEvent.Container);
+            RememberOwner(cardId, ownerIndex);
+            return;
+        }
+
+        // A summon linked to a creation with no matching record still gets one, so the card shows
+        // up among the owner's created cards.
         if (created is null)
         {
             created = new CreatedCard
