@@ -140,7 +140,7 @@ internal static class UnityNative
     public static AssetBundle? LoadBundle(string path)
     {
         var result = Call(
-            TextMethod(Il2CppClassPointerStore<AssetBundle>.NativeClassPtr, "LoadFromFile", 1),
+            TextMethod(Il2CppClassPointerStore<AssetBundle>.NativeClassPtr, nameof(AssetBundle.LoadFromFile), 1),
             IntPtr.Zero,
             new[] { IL2CPP.ManagedStringToIl2Cpp(path) });
         return result == IntPtr.Zero ? null : new AssetBundle(result);

@@ -135,12 +135,7 @@ public sealed class ArtTests : IDisposable
             Assert.Equal((2, 2), (image.Width, image.Height));
     }
 
-    private void Write(string relative, byte[] bytes)
-    {
-        string path = Path.Combine(Export, relative);
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllBytes(path, bytes);
-    }
+    private void Write(string relative, byte[] bytes) => ReplayFixture.WriteFile(Export, relative, bytes);
 
     private static byte[] Png(int width, int height, params byte[][] pixels)
         => PngImage.EncodeRgba(width, height, pixels.SelectMany(pixel => pixel).ToArray());

@@ -104,23 +104,23 @@ public sealed class CardFaceTests : IDisposable
     private string MakeExport()
     {
         var export = Path.Combine(root, "export");
-        Save(export, "frames/Frame_Minion_Base_Mask.png", Mask(30));
-        Save(export, "frames/Frame_Spell_Base_Mask.png", Mask(36));
-        Save(export, "frames/FrameGradient.png", Png(256, 16, (_, _) => new Rgba32(30, 180, 60)));
+        ReplayFixture.WriteFile(export, "frames/Frame_Minion_Base_Mask.png", Mask(30));
+        ReplayFixture.WriteFile(export, "frames/Frame_Spell_Base_Mask.png", Mask(36));
+        ReplayFixture.WriteFile(export, "frames/FrameGradient.png", Png(256, 16, (_, _) => new Rgba32(30, 180, 60)));
         // The plain mana plate has a clear border, which the miner trims.
-        Save(export, "icons/CardIcon_Mana.png", Png(24, 28, (x, y) => x is < 3 or > 20 || y is < 3 or > 24 ? default : ManaColour));
-        Save(export, "icons/CardIcon_Mana_Legendary.png", Png(30, 30, (_, _) => LegendaryColour));
-        Save(export, "icons/CardIcon_Power.png", Png(20, 28, (_, _) => PowerColour));
-        Save(export, "icons/CardIcon_Health.png", Png(28, 24, (_, _) => HealthColour));
+        ReplayFixture.WriteFile(export, "icons/CardIcon_Mana.png", Png(24, 28, (x, y) => x is < 3 or > 20 || y is < 3 or > 24 ? default : ManaColour));
+        ReplayFixture.WriteFile(export, "icons/CardIcon_Mana_Legendary.png", Png(30, 30, (_, _) => LegendaryColour));
+        ReplayFixture.WriteFile(export, "icons/CardIcon_Power.png", Png(20, 28, (_, _) => PowerColour));
+        ReplayFixture.WriteFile(export, "icons/CardIcon_Health.png", Png(28, 24, (_, _) => HealthColour));
         foreach (var key in Cards.Keys)
             // Two layers: an opaque blue under a clear one.
-            Save(export, $"cards/{key}_ArrayPreset.png", Png(8, 16, (_, y) => y < 8 ? new Rgba32(0, 40, 120) : default));
+            ReplayFixture.WriteFile(export, $"cards/{key}_ArrayPreset.png", Png(8, 16, (_, y) => y < 8 ? new Rgba32(0, 40, 120) : default));
         var nameplate = Png(40, 10, (_, _) => new Rgba32(255, 255, 0));
-        Save(export, "cards/C10001_NA_V00000_SkinPart.glb", ArtTests.Glb("Skin_Nameplate", nameplate));
-        Save(export, "cards/C10002_NA_V00000_SkinPart.glb", ArtTests.Glb("Skin_Nameplate", nameplate));
-        Save(export, "cards/C10004_NA_V00000_SkinPart.glb", ArtTests.Glb("Skin_Nameplate", nameplate));
+        ReplayFixture.WriteFile(export, "cards/C10001_NA_V00000_SkinPart.glb", ArtTests.Glb("Skin_Nameplate", nameplate));
+        ReplayFixture.WriteFile(export, "cards/C10002_NA_V00000_SkinPart.glb", ArtTests.Glb("Skin_Nameplate", nameplate));
+        ReplayFixture.WriteFile(export, "cards/C10004_NA_V00000_SkinPart.glb", ArtTests.Glb("Skin_Nameplate", nameplate));
         // A preset whose pixel data is corrupt fails that card only.
-        Save(export, "cards/C10004_NA_V00000_ArrayPreset.png", ArtTests.Corrupt(File.ReadAllBytes(Path.Combine(export, "cards/C10003_NA_V00000_ArrayPreset.png"))));
+        ReplayFixture.WriteFile(export, "cards/C10004_NA_V00000_ArrayPreset.png", ArtTests.Corrupt(File.ReadAllBytes(Path.Combine(export, "cards/C10003_NA_V00000_ArrayPreset.png"))));
         return export;
     }
 
@@ -141,13 +141,5 @@ public sealed class CardFaceTests : IDisposable
                 (rgba[at], rgba[at + 1], rgba[at + 2], rgba[at + 3]) = (p.R, p.G, p.B, p.A);
             }
         return PngImage.EncodeRgba(width, height, rgba);
-    }
-
-    /// <summary>A glb whose material "Skin_Nameplate" samples the given image from the binary chunk.</summary>
-    private static void Save(string export, string relative, byte[] bytes)
-    {
-        var path = Path.Combine(export, relative);
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllBytes(path, bytes);
     }
 }

@@ -242,13 +242,8 @@ public sealed class CatalogTests : IDisposable
         return level;
     }
 
-    private static string Write(string folder, string relative, JsonObject json)
-    {
-        var path = Path.Combine(folder, relative);
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllText(path, JsonText.Serialize(json, indented: true));
-        return path;
-    }
+    private static string Write(string folder, string relative, JsonObject json) =>
+        ReplayFixture.WriteFile(folder, relative, System.Text.Encoding.UTF8.GetBytes(JsonText.Serialize(json, indented: true)));
 
     private string Content(params JsonObject[] elements) =>
         Write(root, "content-" + Guid.NewGuid().ToString("N") + ".json", new JsonObject().Add("content", elements.ToList<object>()));

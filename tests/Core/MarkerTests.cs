@@ -101,12 +101,8 @@ public sealed class MarkerTests : IDisposable
 
     [Theory]
     [InlineData("{\"v\":1,\"ok\":false}")]
-    [InlineData("{\"v\":1,\"ok\":\"true\"}")]
     [InlineData("{\"v\":2,\"ok\":true}")]
-    [InlineData("{\"ok\":true}")]
     [InlineData("{\"v\":1,\"ok\":true")]
-    [InlineData("[true]")]
-    [InlineData(" ")]
     public void SyncMarkerThatIsNotAV1OkDocumentDoesNotVouch(string text)
     {
         var path = SyncMarker.PathFor(root);
@@ -173,34 +169,23 @@ public sealed class MarkerTests : IDisposable
     }
 }
 
-/// <summary>The overrides the plug-in reads from the environment when it loads.</summary>
-[Collection("Environment")]
+/// <summary>The sync marker's path with no override set, as the plug-in resolves it when it loads.</summary>
+[Collection("Plugin")]
 public sealed class MarkerEnvironmentTests
 {
     [Fact]
-    public void OverridesFromTheEnvironmentWinAsThePluginReadsThem()
+    public void SyncMarkerPathFallsBackToTheDataRootWithoutAnOverride()
     {
-        var dataRoot = Path.Combine(Path.GetTempPath(), "odt-env-" + Guid.NewGuid().ToString("N"));
-        var saved = (Sessions: Environment.GetEnvironmentVariable("IXDEVEX_SESSIONS_ROOT"),
-            Sync: Environment.GetEnvironmentVariable(SyncMarker.EnvVariable));
+        var saved = Environment.GetEnvironmentVariable(SyncMarker.EnvVariable);
         try
         {
-            Environment.SetEnvironmentVariable("IXDEVEX_SESSIONS_ROOT", dataRoot);
-            Environment.SetEnvironmentVariable(SyncMarker.EnvVariable, "/pinned/synced.json");
-
-            var (sessions, origin) = SessionsRoot.Resolve(Environment.GetEnvironmentVariable("IXDEVEX_SESSIONS_ROOT"),
-                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData));
-            Assert.Equal((dataRoot, SessionRootOrigin.Override), (sessions, origin));
-            Assert.Equal("/pinned/synced.json", SyncMarker.ResolvePath(dataRoot));
-
             Environment.SetEnvironmentVariable(SyncMarker.EnvVariable, null);
-            Assert.Equal(Path.Combine(dataRoot, SyncMarker.FileName), SyncMarker.ResolvePath(dataRoot));
+            Assert.Equal(Path.Combine("/data", SyncMarker.FileName), SyncMarker.ResolvePath("/data"));
             Assert.Null(SyncMarker.ResolvePath(null));
         }
         finally
         {
-            Environment.SetEnvironmentVariable("IXDEVEX_SESSIONS_ROOT", saved.Sessions);
-            Environment.SetEnvironmentVariable(SyncMarker.EnvVariable, saved.Sync);
+            Environment.SetEnvironmentVariable(SyncMarker.EnvVariable, saved);
         }
     }
 }

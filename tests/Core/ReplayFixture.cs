@@ -147,12 +147,7 @@ internal static class ReplayFixture
     public static string WriteCardCache(string root)
     {
         var cache = Path.Combine(root, "001");
-        void Json(string relative, string text)
-        {
-            var path = Path.Combine(cache, relative);
-            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-            File.WriteAllText(path, text);
-        }
+        void Json(string relative, string text) => WriteFile(cache, relative, System.Text.Encoding.UTF8.GetBytes(text));
         Json("Manifest/Version.json", """
             {"Entries":[{"Key":"GameData/CardBase/CardBaseManifest.json","Version":826},
             {"Key":"GameData/CardVariants/CardVariantManifest.json","Version":15},
@@ -174,6 +169,15 @@ internal static class ReplayFixture
              "Entries":[{"LocationKey":"Volcano","Bucket":"Common","Enabled":true}]}]}
             """);
         return cache;
+    }
+
+    /// <summary>Writes <paramref name="bytes"/> to <paramref name="relative"/> under <paramref name="folder"/>, making its folders.</summary>
+    public static string WriteFile(string folder, string relative, byte[] bytes)
+    {
+        var path = Path.Combine(folder, relative);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllBytes(path, bytes);
+        return path;
     }
 
     /// <summary>A content cache file holding the rank ladder (two leagues) and the match modes.</summary>

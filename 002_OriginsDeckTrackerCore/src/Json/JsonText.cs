@@ -7,7 +7,7 @@ namespace OriginsDeckTracker.Core.Json;
 
 /// <summary>
 /// Writes plain values as JSON text: objects (<see cref="JsonObject"/> and dictionaries), lists,
-/// strings, numbers, bools and null, nested freely.
+/// strings, numbers, bools and null, nested freely; a value of any other type is not written.
 /// </summary>
 public static class JsonText
 {
@@ -35,12 +35,9 @@ public static class JsonText
             case IFormattable number when number is sbyte or byte or short or ushort or int or uint or long or ulong or decimal:
                 builder.Append(number.ToString(null, CultureInfo.InvariantCulture)); break;
             case IEnumerable<KeyValuePair<string, object?>> map:
-                WriteMembers(builder, '{', '}', map.Select(pair => (pair.Key, pair.Value)), indented, depth); break;
-            case IDictionary map:
-                WriteMembers(builder, '{', '}', map.Keys.Cast<object>().Select(key => (Convert.ToString(key, CultureInfo.InvariantCulture), map[key])), indented, depth); break;
+                WriteMembers(builder, '{', '}', map.Select(pair => ((string?)pair.Key, pair.Value)), indented, depth); break;
             case IEnumerable items:
                 WriteMembers(builder, '[', ']', items.Cast<object?>().Select(item => ((string?)null, item)), indented, depth); break;
-            default: WriteString(builder, Convert.ToString(value, CultureInfo.InvariantCulture) ?? string.Empty); break;
         }
     }
 

@@ -8,14 +8,7 @@ public static class JsonValue
 {
     public static string? String(IReadOnlyDictionary<string, object?> map, string name) => AsString(Field(map, name));
 
-    public static int? Int(IReadOnlyDictionary<string, object?> map, string name) => Field(map, name) switch
-    {
-        int number => number,
-        long number when number is >= int.MinValue and <= int.MaxValue => (int)number,
-        sbyte or byte or short or ushort => Convert.ToInt32(Field(map, name)),
-        uint number when number <= int.MaxValue => (int)number,
-        _ => null
-    };
+    public static int? Int(IReadOnlyDictionary<string, object?> map, string name) => AsInt(Field(map, name));
 
     public static bool? Bool(IReadOnlyDictionary<string, object?> map, string name) => Field(map, name) as bool?;
 
@@ -26,6 +19,13 @@ public static class JsonValue
         => Field(map, name) as IReadOnlyList<object?>;
 
     public static string? AsString(object? value) => value as string;
+
+    public static int? AsInt(object? value) => value switch
+    {
+        int number => number,
+        long number when number is >= int.MinValue and <= int.MaxValue => (int)number,
+        _ => null
+    };
 
     private static object? Field(IReadOnlyDictionary<string, object?> map, string name)
         => map.TryGetValue(name, out var value) ? value : null;

@@ -34,11 +34,7 @@ public static class AtomicTextFile
                     File.Move(temp, path, overwrite: true);
                     return;
                 }
-                catch (IOException) when (attempt < ReplaceAttempts)
-                {
-                    Thread.Sleep(ReplaceRetryDelayMs);
-                }
-                catch (UnauthorizedAccessException) when (attempt < ReplaceAttempts)
+                catch (Exception e) when ((e is IOException or UnauthorizedAccessException) && attempt < ReplaceAttempts)
                 {
                     Thread.Sleep(ReplaceRetryDelayMs);
                 }

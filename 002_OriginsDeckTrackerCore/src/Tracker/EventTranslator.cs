@@ -114,13 +114,8 @@ public static class EventTranslator
         return value;
     }
 
-    private static int? Id(object? value) => value switch
-    {
-        IReadOnlyDictionary<string, object?> map => JsonValue.Int(map, "id"),
-        int number => number,
-        long number when number is >= int.MinValue and <= int.MaxValue => (int)number,
-        _ => null
-    };
+    private static int? Id(object? value) =>
+        value is IReadOnlyDictionary<string, object?> map ? JsonValue.Int(map, "id") : JsonValue.AsInt(value);
 
     private static string? Text(object? value) => value is string { Length: > 0 } text ? text : null;
 }

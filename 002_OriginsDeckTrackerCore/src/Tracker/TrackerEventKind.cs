@@ -34,7 +34,6 @@ namespace OriginsDeckTracker.Core.Tracker
 		CardsSwapped,
 		DeckShuffled,
 		DamageDealt,
-		/// <summary>A card thrown back in the mulligan.</summary>
 		CardMulliganed,
 	}
 }
