@@ -112,15 +112,14 @@ public sealed class CardFaceTests : IDisposable
         ReplayFixture.WriteFile(export, "icons/CardIcon_Mana_Legendary.png", Png(30, 30, (_, _) => LegendaryColour));
         ReplayFixture.WriteFile(export, "icons/CardIcon_Power.png", Png(20, 28, (_, _) => PowerColour));
         ReplayFixture.WriteFile(export, "icons/CardIcon_Health.png", Png(28, 24, (_, _) => HealthColour));
+        // Two layers: an opaque blue under a clear one. C10004's pixel data is corrupt, which fails that card only.
+        var preset = Png(8, 16, (_, y) => y < 8 ? new Rgba32(0, 40, 120) : default);
         foreach (var key in Cards.Keys)
-            // Two layers: an opaque blue under a clear one.
-            ReplayFixture.WriteFile(export, $"cards/{key}_ArrayPreset.png", Png(8, 16, (_, y) => y < 8 ? new Rgba32(0, 40, 120) : default));
+            ReplayFixture.WriteFile(export, $"cards/{key}_ArrayPreset.png", key == "C10004_NA_V00000" ? ArtTests.Corrupt(preset) : preset);
         var nameplate = Png(40, 10, (_, _) => new Rgba32(255, 255, 0));
         ReplayFixture.WriteFile(export, "cards/C10001_NA_V00000_SkinPart.glb", ArtTests.Glb("Skin_Nameplate", nameplate));
         ReplayFixture.WriteFile(export, "cards/C10002_NA_V00000_SkinPart.glb", ArtTests.Glb("Skin_Nameplate", nameplate));
         ReplayFixture.WriteFile(export, "cards/C10004_NA_V00000_SkinPart.glb", ArtTests.Glb("Skin_Nameplate", nameplate));
-        // A preset whose pixel data is corrupt fails that card only.
-        ReplayFixture.WriteFile(export, "cards/C10004_NA_V00000_ArrayPreset.png", ArtTests.Corrupt(File.ReadAllBytes(Path.Combine(export, "cards/C10003_NA_V00000_ArrayPreset.png"))));
         return export;
     }
 

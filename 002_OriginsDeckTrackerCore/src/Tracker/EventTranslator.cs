@@ -87,9 +87,11 @@ public static class EventTranslator
             Key = named ? key : raw.CardKey,
             Name = named ? name : raw.CardName,
             Token = raw.Token,
-            CreatorName = Field(data, row.CreatorField) is IReadOnlyDictionary<string, object?> creator
-                ? JsonValue.String(creator, "name")
-                : Text(Field(data, row.CreatorField)),
+            CreatorName = Field(data, row.CreatorField) switch
+            {
+                IReadOnlyDictionary<string, object?> creator => JsonValue.String(creator, "name"),
+                var creator => Text(creator),
+            },
             Label = Text(Field(data, row.LabelField)),
             Amount = Field(data, row.AmountField) switch { long number => number, int number => number, _ => null },
             Type = raw.Type,

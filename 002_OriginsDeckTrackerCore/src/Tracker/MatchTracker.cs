@@ -327,7 +327,7 @@ public sealed class MatchTracker
         }
 
         // A deck card played from hand is not a created card: only its zones and owner are kept.
-        if (created is null && trackerEvent.CreateEventId is null)
+        if (trackerEvent.CreateEventId is null)
         {
             Player(ownerIndex).AddLeftCapturedZones(cardId, trackerEvent.Container);
             RememberOwner(cardId, ownerIndex);
