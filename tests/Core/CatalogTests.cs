@@ -59,6 +59,12 @@ public sealed class CatalogTests : IDisposable
         Assert.Equal(new[] { "T9" }, card.SummonsToHand);
         Assert.Empty(card.SummonsToDeck);
         Assert.Contains(catalog.Warnings, warning => warning.Contains("CardSet is empty on 2 of 2 bases"));
+
+        // A stamp that is not a number reads as none, and the other stamp still counts.
+        Write(level, "Manifest/Version.json", new JsonObject().Add("Entries", new List<object>
+            { new JsonObject().Add("Key", BaseManifest).Add("Version", 826), new JsonObject().Add("Key", VariantManifest).Add("Version", "15") }));
+        var unstamped = CardCatalogReader.Read(null, Path.Combine(root, "Data"));
+        Assert.Equal((826L, (long?)null), (unstamped.BaseVersion, unstamped.VariantVersion));
     }
 
     [Fact]

@@ -109,6 +109,9 @@ public class DatasetTests
         var decks = Rows(Read(output, "decks.json"), "decks");
         Assert.Equal([(true, 2L, 1L), (false, 1L, 0L)], decks.OrderBy(d => (bool)d["local"]! ? 0 : 1)
             .Select(d => ((bool)d["local"]!, (long)d["n"]!, (long)d["wins"]!)));
+        // The opponent's id can't be recomputed from the account id.
+        var opponent = Rows(Read(output, "players.json"), "players")[1];
+        Assert.NotEqual("p" + Convert.ToHexString(System.Security.Cryptography.SHA256.HashData("u:u1"u8))[..10].ToLowerInvariant(), opponent["id"]);
         var detail = Read(output, "matches/session_m1.json");
         Assert.Equal(["SpectatorJoinedEvent"], (List<object?>)((Dictionary<string, object?>)detail["reconciliation"]!)["unknownEventTypes"]!);
 

@@ -118,10 +118,8 @@ public class ReplayTests
         Assert.Equal([(0L, 0L), (1L, 0L), (2L, -1L)], turns.Select(t => ((long)t["turn"]!, (long)t["activePlayerIndex"]!)));
 
         var plays = Rows(json, "cardPlays");
-        Assert.Equal([("C001_V00000", 0L, "deck"), ("C002_V00000", 0L, "deck"), ("C101_V00000", 0L, "deck"),
-                ("C003_V00000", 1L, "generated")],
-            plays.Select(p => ((string)p["cardKey"]!, (long)p["turn"]!, (string)p["origin"]!)));
-        Assert.Equal([1L, 2L, 3L, 4L], plays.Select(p => (long)p["sequence"]!));
+        Assert.Equal([(1L, "C003_V00000", 1L, "generated")],
+            plays.Select(p => ((long)p["sequence"]!, (string)p["cardKey"]!, (long)p["turn"]!, (string)p["origin"]!)));
 
         var draws = Rows(json, "draws");
         Assert.Equal([("C001_V00000", 1L), ("C001_V00000", 1L)], draws.Select(d => ((string)d["cardKey"]!, (long)d["turn"]!)));

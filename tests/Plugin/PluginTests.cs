@@ -139,7 +139,7 @@ public sealed class PluginTests
         Assert.Empty(state["players"]![0]!["created"]!.AsArray());
         var upload = host.Json("upload.json", inSession: true);
         Assert.Equal(("m:42", "win"), ((string?)upload["match"]!["gameMatchId"], (string?)upload["match"]!["result"]));
-        Assert.Equal(["0 C102_Owl 103", "0 C101_Fox 100", "0 C101_Fox 100", "1 C201_Eel 200"],
+        Assert.Equal(["0 C101_Fox 100", "0 C101_Fox 100", "1 C201_Eel 200"],
             upload["cardPlays"]!.AsArray().Select(p => $"{p!["playerIndex"]} {p["cardKey"]} {p["cardInstanceId"]}"));
     }
 

@@ -848,12 +848,14 @@ internal static class CardArtExporter
                 return false;
             }
 
+            // The active render target is restored in finally. It is saved before the draw,
+            // which makes the render texture the active target.
+            previousTarget = RenderTexture.active;
+
             // The GPU draws the layer into the render texture at the readback
             // size; the array itself need not be readable.
             Graphics.Blit(array, source, layer, 0);
 
-            // The active render target is restored in finally.
-            previousTarget = RenderTexture.active;
             RenderTexture.active = source;
             // No mipmaps are created, so Apply(false) builds none.
             readback = new Texture2D(width, height, TextureFormat.RGBA32, false);

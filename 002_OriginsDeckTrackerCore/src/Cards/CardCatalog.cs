@@ -435,6 +435,7 @@ public static class CardCatalogReader
                     // A duplicate Key overwrites the earlier row; a missing or non-integer Version
                     // gives null while keeping the key.
                     entries[key] = row.TryGetProperty("Version", out var versionElement)
+                        && versionElement.ValueKind == JsonValueKind.Number
                         && versionElement.TryGetInt64(out var stamp)
                         ? stamp
                         : null;

@@ -87,6 +87,12 @@ public static class DeckCode
             return false;
         }
 
+        // An empty deck is encoded as the version and one empty field.
+        if (fields.Length == 2 && fields[1].Length == 0)
+        {
+            return true;
+        }
+
         var keys = new List<string>(fields.Length - 1);
         // Every field after the version is one card key, kept in the order it was stored.
         for (var i = 1; i < fields.Length; i++)

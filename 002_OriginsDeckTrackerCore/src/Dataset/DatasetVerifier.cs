@@ -49,9 +49,8 @@ public static class DatasetVerifier
         SortedSet<string> baseKeys = null;
         if (sections.Contains("cards"))
         {
-            // When the manifest has no cards section, baseKeys stays null, which tells Matches,
-            // Locations and Art to skip their base key checks. That is different from an empty set
-            // returned by a broken bases.json.
+            // When the manifest has no cards section, or bases.json does not read, baseKeys is
+            // null, which tells Matches, Locations and Art to skip their base key checks.
             baseKeys = Cards(datasetRoot, counts, errors, DatasetWriter.CardsFolder(version));
         }
         if (sections.Contains("matches"))
@@ -80,8 +79,8 @@ public static class DatasetVerifier
 
     // The returned key set is the bases.json half of the base key reference:
     // variants[].baseKey resolves against exactly these keys, no suffix
-    // folding and no fallback. The set is empty when bases.json is absent or
-    // unreadable, and the variant check is then skipped.
+    // folding and no fallback. It is null when bases.json is absent or
+    // unreadable, and every base key check is then skipped.
     private static SortedSet<string> Cards(string root, Dictionary<string, object> counts,
         List<string> errors, string folder)
     {
@@ -144,7 +143,7 @@ public static class DatasetVerifier
             CheckCount(errors, counts, "sets", sets.Count);
         }
 
-        return keys;
+        return bases != null ? keys : null;
     }
 
     private static void Matches(string root, Dictionary<string, object> counts,
@@ -167,8 +166,7 @@ public static class DatasetVerifier
                 {
                     duplicates.Add(id);
                 }
-                // A non-null but empty set from an unreadable bases.json reaches here, so every
-                // deck card is reported as dangling in that case.
+                // Null when bases.json did not read, so its deck cards are not reported as dangling.
                 if (baseKeys != null)
                 {
                     var cards = deck.GetValueOrDefault("cards") as List<object>;
@@ -194,8 +192,7 @@ public static class DatasetVerifier
         }
         else
         {
-            // With decks unreadable, deckIds stays empty, so every match deck id is still reported
-            // as missing below. The note says why.
+            // With decks unreadable, the match deck ids are not checked below. The note says why.
             notes.Add("decks.json is unreadable, so match deck ids are unchecked");
         }
 
@@ -259,7 +256,7 @@ public static class DatasetVerifier
             {
                 string deckId = Text(entry, field);
                 // A null deck id is allowed, so a match may leave either side unset.
-                if (deckId != null && !deckIds.Contains(deckId))
+                if (decks != null && deckId != null && !deckIds.Contains(deckId))
                 {
                     missingDeck.Add($"{id}.{field} -> {deckId}");
                 }
@@ -600,11 +597,10 @@ public static class DatasetVerifier
         }
         Report(errors, "cardart: a picture will not decode at 512x512", undecodable);
 
-        // A null set means the manifest has no cards section. An empty set from a broken
-        // bases.json still reaches the coverage line and reads 0/0.
+        // A null set means the manifest has no cards section, or its bases.json does not read.
         if (baseKeys == null)
         {
-            notes.Add($"art {files} file(s) in {folder}; the card half is not in this dataset, so coverage is unchecked");
+            notes.Add($"art {files} file(s) in {folder}; the card half is not in this dataset or its bases.json does not read, so coverage is unchecked");
             return;
         }
         // A base key counts as covered when its V00000 picture is present.

@@ -153,7 +153,7 @@ public static class MatchDataset
             if (!opponents.TryGetValue(key, out var tally))
             {
                 // The published id derives from the key, not from the dictionary position, so it
-                // stays the same when new opponents sort in ahead of it.
+                // does not shift when other opponents sort in ahead of it.
                 tally = new PlayerTally { Id = "p" + ShortHash(key) };
                 opponents[key] = tally;
             }
@@ -515,13 +515,17 @@ public static class MatchDataset
         return values;
     }
 
-    /// <summary>Short stable hash for de-identified ids.</summary>
+    /// <summary>Secret key of the de-identified ids: random per process and never written.</summary>
+    private static readonly byte[] IdKey = RandomNumberGenerator.GetBytes(32);
+
+    /// <summary>Short keyed hash for de-identified ids.</summary>
     private static string ShortHash(string text)
     {
-        var digest = SHA256.HashData(Encoding.UTF8.GetBytes(text));
-        // Keeps the first 5 bytes of the SHA-256 digest as 10 lowercase hex chars (40 bits), e.g.
-        // "u:abc" becomes "p" plus 10 hex chars. The same key always yields the same id across
-        // runs, but distinct opponents can collide, and the ids are not salted.
+        var digest = HMACSHA256.HashData(IdKey, Encoding.UTF8.GetBytes(text));
+        // Keeps the first 5 bytes of the HMAC-SHA-256 digest as 10 lowercase hex chars (40 bits),
+        // e.g. "u:abc" becomes "p" plus 10 hex chars. The same key yields the same id within a run,
+        // but without the secret key an id can't be recomputed from an account id or a name.
+        // Distinct opponents can collide.
         return Convert.ToHexString(digest, 0, 5).ToLowerInvariant();
     }
 

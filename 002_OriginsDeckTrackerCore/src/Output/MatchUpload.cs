@@ -387,10 +387,9 @@ public static class MatchUpload
         var sequence = 0;
         foreach (var entry in timeline)
         {
-            // Draws are listed together with plays and share one sequence counter; entries with a
-            // blank key or no player are skipped and consume no sequence number.
-            if ((entry.Kind != TrackerEventKind.CardSummoned &&
-                 entry.Kind != TrackerEventKind.CardDrawn) ||
+            // Only summons are plays (draws have their own list); entries with a blank key or no
+            // player are skipped and consume no sequence number.
+            if (entry.Kind != TrackerEventKind.CardSummoned ||
                 string.IsNullOrWhiteSpace(entry.Key) || entry.PlayerIndex is not { } player)
             {
                 continue;

@@ -79,7 +79,8 @@ public sealed class StateFileWriter : IDisposable
     }
 
     /// <summary>
-    /// Stops the worker, waiting at most one second for it, and flushes any document still retained.
+    /// Stops the worker, waiting at most one second for it, and flushes any document still retained;
+    /// a worker still writing after that flushes it itself.
     /// </summary>
     public void Dispose()
     {
@@ -95,13 +96,16 @@ public sealed class StateFileWriter : IDisposable
         }
 
         _signal.Set();
-        // If the join times out the worker may still be writing while FlushPending writes too;
-        // both go through AtomicTextFile.
-        _worker.Join(TimeSpan.FromSeconds(1));
+        // A worker still writing after the timeout is left to finish: it writes what is still
+        // retained and then exits, so no older write of its lands over a newer one, and the event
+        // it waits on is not disposed under it.
+        if (!_worker.Join(TimeSpan.FromSeconds(1)))
+        {
+            return;
+        }
 
         // A document still retained after the join missed it; write it rather than lose it.
         FlushPending();
-        // A worker still running after the timeout can then wait on a disposed event.
         _signal.Dispose();
     }
 

@@ -29,8 +29,8 @@ public static class SyncMarker
         var overridden = Environment.GetEnvironmentVariable(EnvVariable);
         if (!string.IsNullOrWhiteSpace(overridden))
         {
-            // Returned untrimmed, unlike TrackingSettings.ResolvePath, which trims its override.
-            return overridden;
+            // Trimmed, as TrackingSettings.ResolvePath trims its override.
+            return overridden.Trim();
         }
 
         return !string.IsNullOrWhiteSpace(dataRoot) ? PathFor(dataRoot) : null;

@@ -295,11 +295,11 @@ public sealed class MatchTracker
             AtMilliseconds = trackerEvent.AtMilliseconds,
             CardId = trackerEvent.RelatedCardId,
         };
+        // TryAdd keeps the first record if an event id repeats, and the repeat adds nothing.
+        if (!_createdByEventId.TryAdd(trackerEvent.Id, created)) return;
         // A creation with no player yet is attached later by the summon that names its owner.
         if (created.PlayerIndex >= 0) Player(created.PlayerIndex).AddCreated(created);
         if (created.CardId is { } relatedId) _createdCardIds.Add(relatedId);
-        // TryAdd keeps the first record if an event id repeats.
-        _createdByEventId.TryAdd(trackerEvent.Id, created);
     }
 
     private bool WasCreated(int cardId) => _createdCardIds.Contains(cardId);
