@@ -60,7 +60,7 @@ public sealed class Plugin : BasePlugin
             var interrupted = InterruptedSession.Close(sessionsRoot);
             if (interrupted != null)
             {
-                Log.LogInfo($"[session] {interrupted} was left open by a previous run; marked {"interrupted"}");
+                Log.LogInfo($"[session] {interrupted} was left open by a previous run; marked {InterruptedSession.EndReason}");
             }
         }
         catch (Exception ex)
@@ -75,11 +75,9 @@ public sealed class Plugin : BasePlugin
     /// </summary>
     private string ResolveSessionsRoot()
     {
-        ValueTuple<string, SessionRootOrigin> resolved = SessionsRoot.Resolve(
+        var (root, origin) = SessionsRoot.Resolve(
             Environment.GetEnvironmentVariable("IXDEVEX_SESSIONS_ROOT"),
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData));
-        var root = resolved.Item1;
-        var origin = resolved.Item2;
         // Any origin other than Override or UserData is labelled processDirectory in the log.
         var source = origin switch
         {

@@ -40,9 +40,9 @@ namespace OriginsDeckTracker.Core.Cards {
                     && action.GetValueOrDefault("CardKeyFormula") is string formula
                     && !formula.Contains('{')) {
                     // A `_V' suffix marks a variant; the card itself is what comes.
-                    var version = formula.LastIndexOf("_V", StringComparison.Ordinal);
+                    var suffixAt = formula.LastIndexOf("_V", StringComparison.Ordinal);
                     // A "_V" at position 0 is kept, so the key is never empty.
-                    var key = version > 0 ? formula[..version] : formula;
+                    var key = suffixAt > 0 ? formula[..suffixAt] : formula;
                     all.Add(key);
                     // Other container types appear only in All.
                     switch (action.GetValueOrDefault("TargetContainerType") as string) {

@@ -131,9 +131,9 @@ public static class CardCatalogReader
         if (!string.IsNullOrWhiteSpace(overrideValue))
         {
             var chosen = overrideValue.Trim();
-            var unique = NewestCacheUnder(chosen, MaxCacheDepth);
-            return unique is not null
-                ? (new CardCache(unique, CardCacheSource.Override), null)
+            var fromOverride = NewestCacheUnder(chosen, MaxCacheDepth);
+            return fromOverride is not null
+                ? (new CardCache(fromOverride, CardCacheSource.Override), null)
                 : (null, $"no card cache (a Manifest\\Version.json beside CardBaseData) was found under \"{chosen}\""
                     + $"; set by --card-cache or {EnvVar}");
         }
@@ -145,9 +145,9 @@ public static class CardCatalogReader
         }
 
         var localLow = System.IO.Path.Combine(profileDir, "AppData", "LocalLow", "Koin Games", GameFolder, "Data");
-        var fromLowMemory = NewestCacheUnder(localLow, MaxCacheDepth);
-        return fromLowMemory is not null
-            ? (new CardCache(fromLowMemory, CardCacheSource.LocalLow), null)
+        var fromLocalLow = NewestCacheUnder(localLow, MaxCacheDepth);
+        return fromLocalLow is not null
+            ? (new CardCache(fromLocalLow, CardCacheSource.LocalLow), null)
             : (null, null);                                    // no cache in the user's LocalLow: no error
     }
 

@@ -21,18 +21,18 @@ public static class CardFrameComposer
         {
             // The byte at offset 1 picks the gradient column, and alpha is the larger of offsets 1
             // and 2.
-            var red = mask[i + 1];
-            var alpha = Math.Max(red, (int)mask[i + 2]);
+            var green = mask[i + 1];
+            var alpha = Math.Max(green, (int)mask[i + 2]);
             // Pixels with zero alpha stay all-zero in the output.
             if (alpha == 0)
                 continue;
             // The column is clamped to the gradient's width, so a narrow gradient repeats its last
             // column.
-            var column = start * gradientWidth + Math.Min(red, gradientWidth - 1);
-            var ink = (column) * 4;
-            output[i] = gradient[ink];
-            output[i + 1] = gradient[ink + 1];
-            output[i + 2] = gradient[ink + 2];
+            var pixel = start * gradientWidth + Math.Min(green, gradientWidth - 1);
+            var offset = pixel * 4;
+            output[i] = gradient[offset];
+            output[i + 1] = gradient[offset + 1];
+            output[i + 2] = gradient[offset + 2];
             output[i + 3] = (byte)alpha;
         }
         return output;

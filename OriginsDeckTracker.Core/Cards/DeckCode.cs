@@ -53,15 +53,15 @@ public static class DeckCode
             return false;
         }
 
-        var payloadCell = trimmed[Prefix.Length..colon];
-        var checksumCell = trimmed[(colon + 1)..];
+        var payloadText = trimmed[Prefix.Length..colon];
+        var checksumText = trimmed[(colon + 1)..];
 
         byte[] payloadBytes;
         try
         {
             // URL-safe alphabet and missing padding are accepted. A length remainder of 1 is left
             // alone and fails to decode.
-            var normalized = payloadCell.Replace('-', '+').Replace('_', '/');
+            var normalized = payloadText.Replace('-', '+').Replace('_', '/');
             var remainder = normalized.Length % 4;
             if (remainder == 2) normalized += "==";
             else if (remainder == 3) normalized += "=";
@@ -74,7 +74,7 @@ public static class DeckCode
         }
 
         // The checksum is compared ignoring case, so upper-case hex also matches.
-        if (!string.Equals(Checksum(payloadBytes), checksumCell, StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(Checksum(payloadBytes), checksumText, StringComparison.OrdinalIgnoreCase))
         {
             error = "the checksum does not match the payload";
             return false;

@@ -1,3 +1,4 @@
+using OriginsDeckTracker.Core.Cards;
 using OriginsDeckTracker.Core.Json;
 using OriginsDeckTracker.Core.Output;
 
@@ -34,7 +35,7 @@ public static class DatasetVerifier
         }
 
         long? schema = Number(manifest, "schemaVersion");
-        if (schema != 2)
+        if (schema != DatasetWriter.SchemaVersion)
         {
             // Every later section still runs after a schema mismatch, so one pass reports the
             // version and every other fault together.
@@ -585,7 +586,7 @@ public static class DatasetVerifier
                 PngImage.Decode(File.ReadAllBytes(path), out int width, out int height);
                 // A picture that decodes but is not 512 by 512 goes on the same list as one that
                 // fails to decode.
-                if (width != 512 || height != 512)
+                if (width != CardArtComposer.PreviewSize || height != CardArtComposer.PreviewSize)
                 {
                     undecodable.Add($"{stem} is {width}x{height}");
                 }

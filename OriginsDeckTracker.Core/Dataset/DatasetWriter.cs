@@ -35,9 +35,7 @@ public static class DatasetWriter
         string? cacheSource = null;
         string? gameVersion = null;
         int baseCount = 0;
-        // Named with a trailing underscore only so it does not clash with the cards parameter; it
-        // holds the total card count for the manifest.
-        int cards_ = 0;
+        int cardCount = 0;
         int sets = 0;
         int parseErrors = 0;
         int orphans = 0;
@@ -55,7 +53,7 @@ public static class DatasetWriter
             cacheSource = cards.Cache?.Source == CardCacheSource.Override ? "override" : "localLow";
             gameVersion = CardCacheVersion.Label(cacheName, baseVersion, variantVersion);
             baseCount = cards.BaseCards.Count;
-            cards_ = cards.Cards.Count;
+            cardCount = cards.Cards.Count;
             sets = CardDataset.SetCount(cards);
             parseErrors = cards.ParseErrors;
             orphans = cards.Orphans;
@@ -127,7 +125,7 @@ public static class DatasetWriter
 
         JsonObject counts = new();
         if (cards is not null)
-            counts.Add("bases", baseCount).Add("variants", cards_).Add("cards", cards_)
+            counts.Add("bases", baseCount).Add("variants", cardCount).Add("cards", cardCount)
                 .Add("sets", sets).Add("parseErrors", parseErrors).Add("orphans", orphans);
         if (matches is not null)
             counts.Add("matches", matchCount).Add("completeMatches", complete)

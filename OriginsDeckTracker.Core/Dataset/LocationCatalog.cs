@@ -126,7 +126,7 @@ public sealed class LocationCatalog
                 Description = CardText.ResolveTokens(JsonValue.String(fields, "Description"), arguments),
                 Hint = JsonValue.String(fields, "Hint"),
                 Enabled = placements.Any(placement => placement.Enabled),
-                Summons = AbilityGraph.Summons(fields).Item1,
+                Summons = AbilityGraph.Summons(fields).All,
                 Pools = placements
             };
         }

@@ -11,10 +11,10 @@ public static class LocationDataset
         List<object> locations = new(catalog.Locations.Count);
         foreach (GameLocation location in catalog.Locations)
         {
-            List<object> pools = new(location.Pools.Count);
+            List<object> placements = new(location.Pools.Count);
             foreach (LocationPlacement placement in location.Pools)
             {
-                pools.Add(new JsonObject()
+                placements.Add(new JsonObject()
                     .Add("key", placement.PoolKey)
                     .Add("bucket", placement.Bucket)
                     .Add("enabled", placement.Enabled));
@@ -26,11 +26,10 @@ public static class LocationDataset
                 .Add("hint", location.Hint)
                 .Add("enabled", location.Enabled)
                 .Add("summons", Keys(location.Summons))
-                .Add("pools", pools));
+                .Add("pools", placements));
         }
 
-        // Named pools2 only to avoid clashing with the per-location pools list in the loop above.
-        List<object> pools2 = new(catalog.Pools.Count);
+        List<object> pools = new(catalog.Pools.Count);
         foreach (LocationPool pool in catalog.Pools)
         {
             List<object> buckets = new(pool.Buckets.Count);
@@ -45,14 +44,14 @@ public static class LocationDataset
                     .Add("enabled", entry.Enabled));
             }
             // Pool entries are published under "locations", not "entries".
-            pools2.Add(new JsonObject().Add("key", pool.Key).Add("buckets", buckets).Add("locations", entries));
+            pools.Add(new JsonObject().Add("key", pool.Key).Add("buckets", buckets).Add("locations", entries));
         }
 
         return new JsonObject()
             .Add("gameVersion", catalog.GameVersion)
             .Add("locationVersion", catalog.ContentVersion)
             .Add("locations", locations)
-            .Add("pools", pools2);
+            .Add("pools", pools);
     }
 
     private static List<object> Keys(IReadOnlyList<string> values)

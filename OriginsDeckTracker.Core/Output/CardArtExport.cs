@@ -42,16 +42,16 @@ public static class CardArtMiner
         if (!Directory.Exists(exportRoot)) throw new DirectoryNotFoundException("export folder not found: " + exportRoot);
         // Sorted keys give a stable processing order. With TryAdd, the first file found for a stem
         // wins and later duplicates are ignored.
-        var by = new SortedDictionary<string, string>(StringComparer.Ordinal);
+        var presets = new SortedDictionary<string, string>(StringComparer.Ordinal);
         foreach (var file in Directory.EnumerateFiles(exportRoot, "*_ArrayPreset.png", SearchOption.AllDirectories))
         {
             var m = ArrayPreset.Match(Path.GetFileName(file));
-            if (m.Success) by.TryAdd(m.Groups[1].Value, file);
+            if (m.Success) presets.TryAdd(m.Groups[1].Value, file);
         }
         int written = 0, present = 0, skipped = 0;
         var failures = new List<string>();
         Directory.CreateDirectory(artFolder);
-        foreach (var (stem, preset) in by)
+        foreach (var (stem, preset) in presets)
         {
             // The case-sensitive suffix test skips a stem such as "..._v00000" that the
             // case-insensitive regex accepted.
@@ -62,7 +62,7 @@ public static class CardArtMiner
             if (File.Exists(target)) { present++; continue; }
             try
             {
-                int size = 512;
+                int size = OriginsDeckTracker.Core.Cards.CardArtComposer.PreviewSize;
                 var pixels = OriginsDeckTracker.Core.Cards.CardArtComposer.Compose(File.ReadAllBytes(preset), size, out _);
                 Write(target, PngImage.EncodeRgba(size, size, pixels));
                 written++;
@@ -73,7 +73,7 @@ public static class CardArtMiner
             }
         }
         // Keys counts every preset found, including the skipped variants.
-        return new ArtExportResult(by.Count, written, present, skipped, failures);
+        return new ArtExportResult(presets.Count, written, present, skipped, failures);
     }
 
     /// Every base-variant card's nameplate: the image embedded under the <c>Nameplate</c> material of the card's
@@ -81,17 +81,17 @@ public static class CardArtMiner
     public static ArtFileResult ExportNameplates(string exportRoot, string artFolder)
     {
         if (!Directory.Exists(exportRoot)) throw new DirectoryNotFoundException("export folder not found: " + exportRoot);
-        var by = new SortedDictionary<string, string>(StringComparer.Ordinal);
+        var skinParts = new SortedDictionary<string, string>(StringComparer.Ordinal);
         foreach (var file in Directory.EnumerateFiles(exportRoot, "*_SkinPart.glb", SearchOption.AllDirectories))
         {
             var m = SkinPart.Match(Path.GetFileName(file));
-            if (m.Success) by.TryAdd(m.Groups[1].Value, file);
+            if (m.Success) skinParts.TryAdd(m.Groups[1].Value, file);
         }
         var folder = Path.Combine(artFolder, NameplateFolder);
         Directory.CreateDirectory(folder);
         int written = 0, present = 0;
         var failures = new List<string>();
-        foreach (var (stem, glb) in by)
+        foreach (var (stem, glb) in skinParts)
         {
             // Variants are skipped without being counted, unlike in Export.
             if (!stem.EndsWith(BaseVariant, StringComparison.Ordinal)) continue;
@@ -133,7 +133,7 @@ public static class CardArtMiner
             if (found is null) { failures.Add(mask + ": not in the export"); continue; }
             var maskBytes = File.ReadAllBytes(found);
             // Eight bands per mask, each indexing BandNames, so each card type yields eight files.
-            for (int band = 0; band < 8; band++)
+            for (int band = 0; band < OriginsDeckTracker.Core.Cards.CardFrameComposer.Bands; band++)
             {
                 var name = key + "_" + OriginsDeckTracker.Core.Cards.CardFrameComposer.BandNames[band];
                 var target = Path.Combine(folder, name + ".png");

@@ -145,7 +145,7 @@ public static class CardFaceMiner
         var extension = options.Format == CardFaceFormat.Png ? ".png" : ".webp";
         // Only base-variant keys are counted, matching the loop below, which skips every other
         // variant.
-        var kinds = presets.Count(pair => pair.Key.EndsWith(BaseVariant, StringComparison.Ordinal));
+        var baseKeys = presets.Count(pair => pair.Key.EndsWith(BaseVariant, StringComparison.Ordinal));
         Directory.CreateDirectory(outFolder);
 
         var written = 0;
@@ -173,10 +173,10 @@ public static class CardFaceMiner
                     continue;
                 }
 
-                const int art = 512;
+                const int artSize = 512;
                 // The art is composed before the record check, so a card missing from the cache
                 // still costs one composition.
-                var composed = CardArtComposer.ComposeLinear(File.ReadAllBytes(presetPath), art, out _);
+                var composed = CardArtComposer.ComposeLinear(File.ReadAllBytes(presetPath), artSize, out _);
                 // The card's record says what the numbers are. Without it there
                 // are no cost and stats to print, so the card is skipped and the
                 // loss recorded rather than a number guessed.
@@ -188,7 +188,7 @@ public static class CardFaceMiner
 
                 // The composed buffer is taken as 512 by 512 RGBA pixels, the size passed to
                 // ComposeLinear above.
-                using var artImage = SixLabors.ImageSharp.Image.LoadPixelData<Rgba32>(composed, art, art);
+                using var artImage = SixLabors.ImageSharp.Image.LoadPixelData<Rgba32>(composed, artSize, artSize);
                 using var plateImage = SixLabors.ImageSharp.Image.Load<Rgba32>(plate);
                 CardFaceComposer.ToLinear(plateImage);
 
@@ -207,7 +207,7 @@ public static class CardFaceMiner
 
         // Keys is the base-variant count, so Written plus Present plus the per-card failures
         // should account for it.
-        return new FacesExportResult(kinds, written, present, failures, $"minion {Describe(assets.GeometryMinion)}; spell {Describe(assets.GeometrySpell)}");
+        return new FacesExportResult(baseKeys, written, present, failures, $"minion {Describe(assets.GeometryMinion)}; spell {Describe(assets.GeometrySpell)}");
     }
 
     /// <summary>One-line geometry description for the mining summary.</summary>

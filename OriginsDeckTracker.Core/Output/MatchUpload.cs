@@ -168,16 +168,16 @@ public static class MatchUpload
         var first = true;
         foreach (var snapshot in snapshots)
         {
-            RawPlayerState? local_player = null;
+            RawPlayerState? localPlayer = null;
             foreach (var player in snapshot.Players)
             {
                 if (player.PlayerIndex == local)
                 {
-                    local_player = player;
+                    localPlayer = player;
                     break;
                 }
             }
-            if (local_player is null)
+            if (localPlayer is null)
             {
                 continue;
             }
@@ -186,7 +186,7 @@ public static class MatchUpload
             if (first)
             {
                 // Establish the opening hand directly.
-                foreach (var card in local_player.Hand)
+                foreach (var card in localPlayer.Hand)
                 {
                     initial.Add(card.Id);
                     current.Add(card.Id);
@@ -196,7 +196,7 @@ public static class MatchUpload
             else
             {
                 // A card entering hand that wasn't there before is a mid-game draw.
-                foreach (var card in local_player.Hand)
+                foreach (var card in localPlayer.Hand)
                 {
                     // A card id seen in hand at any earlier point is never counted again, so a
                     // card returned to hand and drawn back does not produce a second draw row.
@@ -213,7 +213,7 @@ public static class MatchUpload
                 // Current is rebuilt from this snapshot while initial only grows, keeping every id
                 // ever seen in hand.
                 current.Clear();
-                foreach (var card in local_player.Hand)
+                foreach (var card in localPlayer.Hand)
                 {
                     current.Add(card.Id);
                     initial.Add(card.Id);
@@ -354,7 +354,7 @@ public static class MatchUpload
                 .Add("role", entry.Role.ToString()));
         }
         var mulligan = player.Mulligan is { } choice
-            ? (object)new JsonObject().Add("kept", Keys(choice.Kept)).Add("returned", Keys(choice.Thrown))
+            ? new JsonObject().Add("kept", Keys(choice.Kept)).Add("returned", Keys(choice.Thrown))
             : null;
         var json = new JsonObject()
             .Add("playerIndex", player.PlayerIndex)

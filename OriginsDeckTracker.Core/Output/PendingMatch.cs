@@ -11,8 +11,7 @@ namespace OriginsDeckTracker.Core.Output;
 public sealed class PendingMatch
 {
     /// <summary>
-    /// Written as "v" by ToJson through the literal 1 rather than this constant, and TryParse never
-    /// checks it; changing one does not change the other.
+    /// Written as "v" by ToJson; TryParse never checks it.
     /// </summary>
     public const int SchemaVersion = 1;
 
@@ -58,7 +57,7 @@ public sealed class PendingMatch
         }
 
         return new JsonObject()
-            .Add("v", 1)
+            .Add("v", SchemaVersion)
             .Add("state", LoadingState)
             .Add("source", Source)
             .Add("atMs", AtMs)

@@ -349,7 +349,7 @@ public sealed class MatchTracker
             Player(ownerIndex).AddCreated(created);
         }
         // An id already set by the creation event is kept; only a missing id is filled.
-        if (created.CardId is not { } recordedId)
+        if (created.CardId is null)
         {
             created.CardId = cardId;
         }

@@ -298,12 +298,12 @@ public sealed class PlayerTracker
             return;
         }
 
-        // Despite the name, true for any card not from a creation, or one whose key is already
-        // known or is a commander; only unseen created main-deck cards are skipped.
-        var commander = !created
+        // True for any card not from a creation, or one whose key is already known or is a
+        // commander; only unseen created main-deck cards are skipped.
+        var shouldRecord = !created
             || _observedCards.ContainsKey(key)
             || Composition.Any(entry => entry.Key == key && entry.Role == DeckCardRole.Commander);
-        if (commander)
+        if (shouldRecord)
         {
             if (!_observedCards.TryGetValue(key, out var observed))
             {
@@ -391,9 +391,9 @@ public sealed class PlayerTracker
     private int CreatedCopiesOf(string key)
     {
         var copies = 0;
-        foreach (var token in _created)
+        foreach (var created in _created)
         {
-            if (string.Equals(token.Key, key, StringComparison.Ordinal))
+            if (string.Equals(created.Key, key, StringComparison.Ordinal))
             {
                 copies++;
             }

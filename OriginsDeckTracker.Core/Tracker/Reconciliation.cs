@@ -159,10 +159,10 @@ internal static class Reconciliation
         var unexplained = new List<int>();
         // Deduped and sorted once, so each departure is classified as explained or a gap by
         // membership alone.
-        var capturedEntries = Distinct(player.LeftCapturedZones);
+        var leftCapturedZones = Distinct(player.LeftCapturedZones);
         foreach (var id in departures)
         {
-            if (capturedEntries.Contains(id))
+            if (leftCapturedZones.Contains(id))
             {
                 // departed a captured zone through an event naming the card. Not a gap.
                 leftForUncapturedZone.Add(id);
@@ -305,8 +305,7 @@ internal static class Reconciliation
     /// </summary>
     private static List<int> Sorted(IEnumerable<int> ids)
     {
-        var list = new List<int>(ids);
-        return Distinct(list);
+        return Distinct(new List<int>(ids));
     }
 
     /// <summary>

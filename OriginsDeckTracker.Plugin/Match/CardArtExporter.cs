@@ -488,10 +488,10 @@ internal static class CardArtExporter
 
         if (!string.Equals(artKey, key, StringComparison.Ordinal))
         {
-            string tmp = CardArtFolder.PathFor(_artFolder, artKey);
+            string basePath = CardArtFolder.PathFor(_artFolder, artKey);
             // The base art is written inline to its own path, so it exists on disk before it is
             // copied under the variant key's name.
-            Extract(log, artKey, artKey, hit, tmp, inline: true);
+            Extract(log, artKey, artKey, hit, basePath, inline: true);
             // If the base could not be written, the variant key is deferred instead of settled.
             if (!HasArt(artKey) || !CopyArt(log, artKey, key))
             {
@@ -728,19 +728,19 @@ internal static class CardArtExporter
                     continue;
                 }
 
-                string asset = parts[1].Trim();
-                string extra = parts.Length > 2 ? parts[2].Trim() : string.Empty;
+                string pack = parts[1].Trim();
+                string assetPath = parts.Length > 2 ? parts[2].Trim() : string.Empty;
                 // A pack column that is empty or "-" marks a key recorded as having no pack.
-                bool missing = asset.Length == 0 || asset == "-";
+                bool missing = pack.Length == 0 || pack == "-";
 
                 // Only a prefab path is kept as the asset path.
-                if (!missing && extra.Length > 0 && !extra.EndsWith(".prefab", StringComparison.OrdinalIgnoreCase))
+                if (!missing && assetPath.Length > 0 && !assetPath.EndsWith(".prefab", StringComparison.OrdinalIgnoreCase))
                 {
-                    extra = string.Empty;
+                    assetPath = string.Empty;
                 }
 
                 // A missing entry keeps an empty pack, and SaveIndex writes it back as "-".
-                index[parts[0].Trim()] = new IndexEntry(missing ? string.Empty : asset, extra, missing);
+                index[parts[0].Trim()] = new IndexEntry(missing ? string.Empty : pack, assetPath, missing);
             }
         }
         catch (System.Exception ex)

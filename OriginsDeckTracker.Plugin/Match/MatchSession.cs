@@ -975,7 +975,7 @@ internal sealed class MatchSession
     {
         var deck = player.StartingDeck;
         var cards = deck is null ? 0 : deck.Cards.Count;
-        var commander = new List<(string Key, string Name)>(cards);
+        var deckLine = new List<(string Key, string Name)>(cards);
         var name = Try(() => deck?.DisplayName ?? string.Empty, string.Empty);
         var index = Try(() => player.PlayerIndex, -1);
         var hidden = _hideOpponent && HiddenInfo.IsOpponent(index, _localIndex);
@@ -1001,14 +1001,14 @@ internal sealed class MatchSession
             {
                 _log.LogInfo($"[match]   {position + 1}. {key}  {cardName}");
             }
-            commander.Add((key, cardName));
+            deckLine.Add((key, cardName));
         }
         if (hidden)
         {
             // For a hidden opponent, every card is read, but only the first card whose role is
             // Commander is kept. If none matches, no deck line is written for that player.
             string commanderKey = string.Empty, commanderName = string.Empty;
-            foreach (var card in commander)
+            foreach (var card in deckLine)
             {
                 if (DeckComposition.RoleOf(card.Key) == DeckCardRole.Commander)
                 {
@@ -1017,15 +1017,15 @@ internal sealed class MatchSession
                     break;
                 }
             }
-            commander.Clear();
-            if (commanderKey.Length > 0) commander.Add((commanderKey, commanderName));
+            deckLine.Clear();
+            if (commanderKey.Length > 0) deckLine.Add((commanderKey, commanderName));
         }
-        if (_events is not null && commander.Count > 0)
+        if (_events is not null && deckLine.Count > 0)
         {
             try
             {
-                var keys = new List<DecklistCard>(commander.Count);
-                foreach (var card in commander)
+                var keys = new List<DecklistCard>(deckLine.Count);
+                foreach (var card in deckLine)
                 {
                     keys.Add(new DecklistCard { Key = card.Key, Name = card.Name });
                 }
@@ -1036,7 +1036,7 @@ internal sealed class MatchSession
                     Cards = keys
                 };
                 _recordingDecklists.Add(record);
-                _events.WriteLine(EventLogFormat.Deck(_clock.ElapsedMilliseconds, player.PlayerIndex, commander));
+                _events.WriteLine(EventLogFormat.Deck(_clock.ElapsedMilliseconds, player.PlayerIndex, deckLine));
                 _tracker?.SetDecklist(record);
                 _trackerDirty = true;
             }
