@@ -40,7 +40,7 @@ public sealed class Card
     public long? Power { get; init; }
     public long? Health { get; init; }
     /// <summary>
-    /// The Base's template with its #N tokens already substituted from the Base's arguments.
+    /// The Base's template with its {key} tokens already substituted from the Base's arguments.
     /// </summary>
     public string? Ability { get; init; }
     public string? LegendaryPower { get; init; }

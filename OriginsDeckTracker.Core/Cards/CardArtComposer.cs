@@ -15,7 +15,6 @@ namespace OriginsDeckTracker.Core.Cards {
         /// <paramref name="size"/>, its colour channels left as composited.
         /// </summary>
         public static byte[] ComposeLinear(byte[] arrayPng, int size, out int depth) {
-            // A zero-width image would make the layer check divide by zero.
             if (size <= 0) throw new ArgumentOutOfRangeException(nameof(size), size, "Size must be positive.");
             var pixels = PngImage.Decode(arrayPng, out var width, out var height);
             if (height % width != 0) {

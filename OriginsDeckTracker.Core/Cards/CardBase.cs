@@ -6,7 +6,7 @@ namespace OriginsDeckTracker.Core.Cards;
 /// <summary>
 /// One card Base, as parsed from a CardBase file.
 ///
-/// The descriptions are templates holding <c>#N</c> tokens that index into
+/// The descriptions are templates holding <c>{key}</c> tokens that name entries of
 /// <c>DescriptionArguments</c>, kept here as <c>Arguments</c>. The tokens are
 /// substituted by <see cref="CardText.ResolveTokens"/> when the variants are resolved.
 /// </summary>

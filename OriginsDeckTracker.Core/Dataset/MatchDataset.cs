@@ -10,13 +10,13 @@ using OriginsDeckTracker.Core.Tracker;
 namespace OriginsDeckTracker.Core.Dataset;
 
 /// <summary>
-/// Builds the matches dataset files: <c>db/matches/index.json</c>, <c>db/matches/decks.json</c>,
-/// <c>db/matches/players.json</c> and <c>stats/overview.json</c>. Assembled from the matches
+/// Builds the matches dataset files: <c>matches.json</c>, <c>decks.json</c>,
+/// <c>players.json</c> and <c>stats.json</c>. Assembled from the matches
 /// of a <see cref="MatchCorpus"/>.
 /// </summary>
 public static class MatchDataset
 {
-    /// <summary><c>db/matches/index.json</c>: one compact summary per match.</summary>
+    /// <summary><c>matches.json</c>: one compact summary per match.</summary>
     public static JsonObject Index(MatchCorpus corpus)
     {
         var matches = new List<object?>(corpus.Matches.Count);
@@ -44,7 +44,7 @@ public static class MatchDataset
     }
 
     /// <summary>
-    /// <c>db/matches/&lt;matchId&gt;.json</c>: the whole normalized replay — both players'
+    /// <c>matches/&lt;matchId&gt;.json</c>: the whole normalized replay — both players'
     /// identities, their zones, created cards, the ordered timeline and the reconciliation.
     /// <paramref name="publicProfile"/> nulls the opponents' identities.
     /// </summary>
@@ -72,7 +72,7 @@ public static class MatchDataset
     }
 
     /// <summary>
-    /// <c>db/matches/decks.json</c>: every distinct deck with its composition, as the tracker
+    /// <c>decks.json</c>: every distinct deck with its composition, as the tracker
     /// last saw it. Local decks tally the user's results; opponent decks tally the inverted
     /// outcome.
     /// </summary>
@@ -122,7 +122,7 @@ public static class MatchDataset
     }
 
     /// <summary>
-    /// <c>db/matches/players.json</c>: the user's own identity — the name appearing most often
+    /// <c>players.json</c>: the user's own identity — the name appearing most often
     /// across their matches, since it is singular even for someone who changed it mid-corpus —
     /// followed by every distinct opponent with their tally. Opponent ids are hashed, so a
     /// published copy cannot be mapped back to an account.
@@ -181,7 +181,7 @@ public static class MatchDataset
     }
 
     /// <summary>
-    /// <c>stats/overview.json</c>: overall and per-mode/version/deck tallies, plus deck
+    /// <c>stats.json</c>: overall and per-mode/version/deck tallies, plus deck
     /// matchups and card inclusion rates over the locally built decks.
     /// </summary>
     public static JsonObject Stats(MatchCorpus corpus)
@@ -679,7 +679,7 @@ public static class MatchDataset
 }
 
 /// <summary>
-/// Builds <c>db/modes.json</c>: every match type, with its Prestige XP base values.
+/// Builds <c>modes.json</c>: every match type, with its Prestige XP base values.
 /// The matches detail file carries only the type string, so this table explains what an
 /// xp estimate was assumed from.
 /// </summary>

@@ -8,11 +8,11 @@ namespace OriginsDeckTracker.Core.Tracker
 	/// </summary>
 	public enum DeckCardRole
 	{
-		/// <summary>An ordinary deck card.</summary>
-		Main,
 		/// <summary>
-		/// Main is the zero value, so an unset role reads as an ordinary card.
+		/// An ordinary deck card. Main is the zero value, so an unset role reads as an ordinary card.
 		/// </summary>
+		Main,
+		/// <summary>The deck's commander.</summary>
 		Commander,
 		Tower,
 	}

@@ -8,8 +8,8 @@ namespace OriginsDeckTracker.Core.Tracker;
 public sealed class MulliganRecord
 {
     /// <summary>
-    /// True while the selection is still being made; Kept and Thrown hold the final split only
-    /// after it ends.
+    /// True while the selection is still being made; Kept and Thrown then hold the split so
+    /// far, and the final split after it ends.
     /// </summary>
     public bool Active { get; init; }
     public IReadOnlyList<RawCardRef> Kept { get; init; } = Array.Empty<RawCardRef>();

@@ -11,7 +11,7 @@ public sealed class TrackerEvent
 
     public TrackerEventKind Kind { get; init; }
 
-    /// <summary>The card instance a lifecycle event is about.</summary>
+    /// <summary>The game event's own id; a later summon names its creation by it.</summary>
     public int Id { get; init; }
 
     public int? ParentId { get; init; }

@@ -96,7 +96,7 @@ internal static class MatchObserver
     }
 
     /// <summary>
-    /// A battle is loading (trigger "load" or "assets"). Writes the
+    /// A battle is loading (trigger "offline" or "assets"). Writes the
     /// pending-match marker for the app; on "assets" the decks' card art keys
     /// are queued as well.
     /// </summary>

@@ -197,38 +197,38 @@ internal sealed class MatchSession
         }
     }
 
-    private static bool IsPublicCardEvent(OriginsDeckTracker.Core.Tracker.TrackerEvent translated)
+    private static bool IsPublicCardEvent(TrackerEvent translated)
         => translated.Kind switch
         {
-            OriginsDeckTracker.Core.Tracker.TrackerEventKind.CardDrawn => true,
-            OriginsDeckTracker.Core.Tracker.TrackerEventKind.CardMulliganed => true,
-            OriginsDeckTracker.Core.Tracker.TrackerEventKind.CardDiscarded => true,
-            OriginsDeckTracker.Core.Tracker.TrackerEventKind.CardRevealed => true,
-            OriginsDeckTracker.Core.Tracker.TrackerEventKind.DeckShuffled => true,
-            OriginsDeckTracker.Core.Tracker.TrackerEventKind.CardMoved =>
+            TrackerEventKind.CardDrawn => true,
+            TrackerEventKind.CardMulliganed => true,
+            TrackerEventKind.CardDiscarded => true,
+            TrackerEventKind.CardRevealed => true,
+            TrackerEventKind.DeckShuffled => true,
+            TrackerEventKind.CardMoved =>
                 translated.Container != "Hand" && translated.Container != "Deck"
                 && (translated.Container is not null || translated.Type == "PlayerMoveCardActionEvent"),
-            OriginsDeckTracker.Core.Tracker.TrackerEventKind.CardSummoned =>
+            TrackerEventKind.CardSummoned =>
                 translated.Container != "Hand" && translated.Container != "Deck" && translated.Container is not null,
             _ => false
         };
 
-    private void RememberCreatedIdentity(OriginsDeckTracker.Core.Tracker.TrackerEvent translated)
+    private void RememberCreatedIdentity(TrackerEvent translated)
     {
-        if (translated.Kind == OriginsDeckTracker.Core.Tracker.TrackerEventKind.CardCreated && !string.IsNullOrEmpty(translated.Key))
+        if (translated.Kind == TrackerEventKind.CardCreated && !string.IsNullOrEmpty(translated.Key))
         {
             _createdCardIdentity[translated.Id] = new CardIdentity(translated.Key, translated.Name ?? string.Empty, translated.Token);
         }
         // A play that resolves a created card maps the new card id to the identity seen on its
         // create event, keyed by that event's id.
-        if (translated.Kind == OriginsDeckTracker.Core.Tracker.TrackerEventKind.CardSummoned && translated.CardId is int resultCardId
+        if (translated.Kind == TrackerEventKind.CardSummoned && translated.CardId is int resultCardId
             && translated.CreateEventId is int createEventId && _createdCardIdentity.TryGetValue(createEventId, out var identity))
         {
             _cardIdentity[resultCardId] = identity;
         }
     }
 
-    private RawGameEvent AttachPublicIdentity(RawGameEvent record, OriginsDeckTracker.Core.Tracker.TrackerEvent translated)
+    private RawGameEvent AttachPublicIdentity(RawGameEvent record, TrackerEvent translated)
     {
         if (!(IsPublicCardEvent(translated) && translated.CardId is int cardId))
             return record;
